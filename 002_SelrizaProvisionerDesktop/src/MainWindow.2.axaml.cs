@@ -4,12 +4,9 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Selriza.Provisioner.Core.Adb;
-using Selriza.Provisioner.Core.Catalogue;
-using Selriza.Provisioner.Core.Diagnostics;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 using Selriza.Provisioner.Core.Manifest;
-using ProvisionerFilePickerFileType = Selriza.Provisioner.Core.Catalogue.FilePickerFileType;
 
 namespace Selriza.Provisioner.Desktop;
 
@@ -46,34 +43,12 @@ public partial class MainWindow : Window
         {
             var downloader = new ReleaseDownloader();
             var checks = new List<CacheFileCheck>();
-            var batch = BuildReleaseBatch(selectedReleases);
-            var batchBytes = batch.Sum(item => item.TotalBytes);
-            var batchFiles = batch.Sum(item => item.Files.Count);
-            long completedBytes = 0;
-            var completedFiles = 0;
-
-            for (var index = 0; index < batch.Length; index++)
-            {
-                var (release, files) = batch[index];
-                var appPosition = batch.Length > 1 ? $" ({index + 1} of {batch.Length})" : string.Empty;
-                var progress = new AggregateDownloadProgress(
-                    CreateLibraryProgress(release, appPosition),
-                    completedBytes,
-                    batchBytes,
-                    completedFiles,
-                    batchFiles);
-                checks.AddRange(await downloader.CheckAsync(
-                    files,
-                    GetReleaseCacheRoot(release),
-                    progress));
-
-                completedBytes += batch[index].TotalBytes;
-                completedFiles += files.Count;
-            }
+            await RunReleaseBatchAsync(BuildReleaseBatch(selectedReleases), async (item, progress) =>
+                checks.AddRange(await downloader.CheckAsync(item.Files, GetReleaseCacheRoot(item.Release), progress)));
 
             _cacheChecks = checks;
             _installProgress = null;
-            if (_cacheChecks.All(item => item.Status == CacheFileStatus.Valid))
+            if (_cacheChecks.All(item => item.Status == CacheFileStatus.Verified))
             {
                 _allowUnverifiedCache = false;
                 await RunBatchAutomaticChecksAsync();
@@ -91,6 +66,32 @@ public partial class MainWindow : Window
             .Select(release => new ReleaseBatchItem(release, GetSelectedRemoteFiles(release)))
             .Where(item => item.Files.Count > 0)
             .ToArray();
+
+    /// <summary>Runs one step per app, with progress that counts across the whole batch.</summary>
+    private async Task RunReleaseBatchAsync(
+        ReleaseBatchItem[] batch,
+        Func<ReleaseBatchItem, IProgress<DownloadProgress>, Task> step)
+    {
+        var batchBytes = batch.Sum(item => item.TotalBytes);
+        var batchFiles = batch.Sum(item => item.Files.Count);
+        long completedBytes = 0;
+        var completedFiles = 0;
+
+        for (var index = 0; index < batch.Length; index++)
+        {
+            var appPosition = batch.Length > 1 ? $" ({index + 1} of {batch.Length})" : string.Empty;
+            var progress = new AggregateDownloadProgress(
+                CreateLibraryProgress(batch[index].Release, appPosition),
+                completedBytes,
+                batchBytes,
+                completedFiles,
+                batchFiles);
+            await step(batch[index], progress);
+
+            completedBytes += batch[index].TotalBytes;
+            completedFiles += batch[index].Files.Count;
+        }
+    }
 
     private IProgress<DownloadProgress> CreateLibraryProgress(
         LearningHubRelease release,
@@ -184,74 +185,8 @@ public partial class MainWindow : Window
 
         await RunAsync(WorkflowState.Installing, async () =>
         {
-            var transport = new AdbHeadsetTransport();
-            var release = GetSelectedRelease();
-            var releaseDir = GetInstalledReleaseDirectory(release);
-            var stagedFiles = Directory.EnumerateFiles(GetReleaseCacheRoot(release), "*", SearchOption.AllDirectories)
-                .Select(path => new
-                {
-                    Path = path,
-                    RelativePath = Path.GetRelativePath(GetReleaseCacheRoot(release), path).Replace('\\', '/')
-                })
-                .Where(file => File.Exists(file.Path))
-                .OrderBy(file => GetInstallOrder(file.RelativePath))
-                .ThenBy(file => file.RelativePath, StringComparer.Ordinal)
-                .ToArray();
-
-            if (stagedFiles.Length == 0)
-            {
-                throw new InvalidOperationException("The selected release cache contains no files. Check the cache before installing.");
-            }
-
-            var progress = new Progress<InstallProgress>(item =>
-                Dispatcher.UIThread.Post(() =>
-                {
-                    _installProgress = item;
-                    UpdateView();
-                }));
-            var diagnostics = CreateDownloadDiagnostics();
-
-            var app = GetApp(release);
-            var removeTargets = SelectedCleanupCandidates()
-                .Where(candidate => candidate.AppToRemove is not null)
-                .Select(candidate => candidate.AppToRemove!)
-                .ToArray();
-            await transport.ExecutePlanAsync(
-                GetExecutionPlan(release.Id),
-                releaseDir,
-                app.AndroidContentRoot,
-                progress,
-                diagnostics,
-                removePackagesMissingLocalFiles: false,
-                removeTargets: removeTargets);
-
-            var installedRelease = release with { Cached = true };
-            _settings.InstalledRelease = installedRelease;
-            if (IsInstalled(release))
-            {
-                RefreshInstalledReleasesCache();
-            }
-            else
-            {
-                _settings.InstalledReleases = [.. _settings.InstalledReleases, installedRelease];
-            }
-
-            _settings.PreferredSerial = _selectedSerial;
-            _settings.Save();
-            await ReleaseProtectedAdbAsync();
-            _lastError = null;
-            SetState(WorkflowState.InstallComplete);
-
-            var verification = await transport.VerifyAsync(
-                app.PackageId,
-                app.MainActivity,
-                app.AndroidContentRoot,
-                releaseDir,
-                _settings.LastInstalledCatalogueFiles());
-            if (!verification.Succeeded)
-            {
-                throw new InvalidOperationException("Verification failed in " + GetPathDescription(verification.Failures[0].Path) + ": " + verification.Failures[0].Message);
-            }
+            EnsureHeadsetHasStorage(_preflight!, _installPlan.TransferBytes);
+            await InstallSelectedCoreAsync();
         });
     }
 
@@ -267,13 +202,7 @@ public partial class MainWindow : Window
             .Select(target =>
             {
                 var plan = GetExecutionPlan(target.Release.Id, target.Plan);
-                return new
-                {
-                    Target = target,
-                    Plan = plan,
-                    TotalBytes = plan.TransferBytes,
-                    TotalItems = plan.Actions.Count
-                };
+                return new BatchInstallWork(target, plan, plan.TransferBytes, plan.Actions.Count);
             })
             .ToArray();
         var transferBytes = batchWork.Sum(item => item.TotalBytes);
@@ -297,92 +226,8 @@ public partial class MainWindow : Window
 
         await RunAsync(WorkflowState.Installing, async () =>
         {
-            var transport = new AdbHeadsetTransport();
-            var deviceInfo = await transport.GetDeviceInfoAsync();
-            EnsureHeadsetHasStorage(deviceInfo.Preflight, transferBytes);
-            var transferredBytes = (long?)0;
-            var progress = new Progress<InstallProgress>(item =>
-                Dispatcher.UIThread.Post(() =>
-                {
-                    _installProgress = item;
-                    UpdateView();
-                    ApplyTransferProgress(null, item, ref transferredBytes);
-                }));
-            var diagnostics = CreateDownloadDiagnostics();
-
-            foreach (var work in batchWork)
-            {
-                var target = work.Target;
-                var pendingPlan = work.Plan;
-                var release = target.Release;
-                var app = target.App;
-                var releaseDir = GetInstalledReleaseDirectory(release);
-                var stagedFiles = Directory.EnumerateFiles(GetReleaseCacheRoot(release), "*", SearchOption.AllDirectories)
-                    .Select(path => new
-                    {
-                        Path = path,
-                        RelativePath = Path.GetRelativePath(GetReleaseCacheRoot(release), path).Replace('\\', '/')
-                    })
-                    .Where(file => File.Exists(file.Path))
-                    .OrderBy(file => GetInstallOrder(file.RelativePath))
-                    .ThenBy(file => file.RelativePath, StringComparer.Ordinal)
-                    .ToArray();
-
-                if (stagedFiles.Length == 0)
-                {
-                    throw new InvalidOperationException($"The {target.Label} cache contains no files.");
-                }
-
-                var removeTargets = selectedCleanup
-                    .Where(candidate => candidate.ReleaseId is not null &&
-                                        candidate.ReleaseId.EndsWith(release.Id, StringComparison.OrdinalIgnoreCase) &&
-                                        candidate.AppToRemove is not null)
-                    .Select(candidate => candidate.AppToRemove!)
-                    .ToArray();
-                await transport.ExecutePlanAsync(
-                    pendingPlan,
-                    releaseDir,
-                    app.AndroidContentRoot,
-                    progress,
-                    diagnostics,
-                    removePackagesMissingLocalFiles: false,
-                    skipPackageInstalls: false,
-                    removeTargets: removeTargets);
-
-                var installedRelease = release with { Cached = true };
-                _settings.InstalledReleaseForApp(app.Key, installedRelease);
-                if (IsInstalled(release))
-                {
-                    RefreshInstalledReleasesCache();
-                }
-                else
-                {
-                    _settings.InstalledReleases = [.. _settings.InstalledReleases, installedRelease];
-                }
-
-                var verification = await transport.VerifyAsync(
-                    app.PackageId,
-                    app.MainActivity,
-                    app.AndroidContentRoot,
-                    releaseDir,
-                    pendingPlan.Actions
-                        .Where(action => action.Kind is InstallActionKind.PushApk or InstallActionKind.PushFile)
-                        .Select(action => new TransferredFile(
-                            action.RelativePath,
-                            action.Kind == InstallActionKind.PushApk ? FileKind.Apk : GetFileKind(action.RelativePath)))
-                        .ToArray());
-                if (!verification.Succeeded)
-                {
-                    throw new InvalidOperationException("Verification failed in " + GetPathDescription(verification.Failures[0].Path) + ": " + verification.Failures[0].Message);
-                }
-            }
-
-            _settings.PreferredSerial = _selectedSerial;
-            _settings.Save();
-            await ReleaseProtectedAdbAsync();
-            _installProgress = new InstallProgress("Complete", $"{_deploymentTargets.Count} apps updated", null, batchTotalItems, batchTotalItems);
-            _lastError = null;
-            SetState(WorkflowState.InstallComplete);
+            EnsureHeadsetHasStorage(_deploymentTargets[0].Preflight, transferBytes);
+            await InstallSelectedAppsAsync(batchWork, batchTotalItems, transferBytes);
         });
     }
 
@@ -414,7 +259,7 @@ public partial class MainWindow : Window
 
         var selectedPaths = SelectedCleanupActionPaths(releaseId);
         return new InstallPlan(plan.Actions
-            .Where(action => action.Kind != InstallActionKind.RemovePathOnHeadset || selectedPaths.Contains(action.RelativePath))
+            .Where(action => action.Kind != InstallActionKind.RemoveUnexpectedFile || selectedPaths.Contains(action.RelativePath))
             .ToArray());
     }
 
@@ -476,7 +321,7 @@ public partial class MainWindow : Window
             _lastError = ex.ToString();
             _failedDuringState = stateWhileBusy;
             DetailsBox.IsVisible = true;
-            SetState(ex is ReleasePackageValidationException ? WorkflowState.CacheNeedsDownload : WorkflowState.NeedsAttention);
+            SetState(ex is ReleasePackageValidationException ? WorkflowState.CacheNeedsDownload : WorkflowState.HeadsetIssue);
         }
         finally
         {

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -196,7 +197,7 @@ public partial class MainWindow : Window
             {
                 if (target.InstallApk)
                 {
-                    var verifierInstall = target.Preflight.InstalledApk?.Status == InstalledApkVerificationStatus.Missing;
+                    var verifierInstall = target.Preflight.InstalledApk?.Status == InstalledApkVerificationStatus.NotInstalled;
                     batchSteps.Add(new InstallStep(
                         target.App.DisplayName,
                         verifierInstall ? "Install app" : "Replace installed app",
@@ -211,7 +212,7 @@ public partial class MainWindow : Window
                         module.DisplayName,
                         actions.Length == 0
                             ? "Already on headset"
-                            : $"{actions.Length:N0} files - {FormatBytes(actions.Sum(action => action.Size))}",
+                            : $"{actions.Length:N0} files - {FormatBytes(actions.Sum(action => action.SizeBytes))}",
                         GetBatchModuleStepState(target, actions)));
                 }
             }
@@ -221,7 +222,7 @@ public partial class MainWindow : Window
             {
                 batchSteps.Add(new InstallStep(
                     "Remove content not selected",
-                    $"{batchCleanup.Length:N0} item(s) - {FormatBytes(batchCleanup.Sum(candidate => candidate.TotalSize))}",
+                    $"{batchCleanup.Length:N0} item(s) - {FormatBytes(batchCleanup.Sum(candidate => candidate.SizeBytes))}",
                     GetCleanupStepState()));
             }
 
@@ -237,7 +238,7 @@ public partial class MainWindow : Window
         var steps = new List<InstallStep>();
         if (_installApk)
         {
-            var verifierInstall = _preflight?.InstalledApk?.Status == InstalledApkVerificationStatus.Missing;
+            var verifierInstall = _preflight?.InstalledApk?.Status == InstalledApkVerificationStatus.NotInstalled;
             steps.Add(new InstallStep(
                 _catalog.DisplayName,
                 verifierInstall ? "Install app" : "Replace installed app",
@@ -267,7 +268,7 @@ public partial class MainWindow : Window
             var state = GetModuleStepState(steppedActions);
             var detail = steppedActions.Length == 0
                 ? "Already on headset"
-                : $"{steppedActions.Length:N0} files - {FormatBytes(steppedActions.Sum(action => action.Size))}";
+                : $"{steppedActions.Length:N0} files - {FormatBytes(steppedActions.Sum(action => action.SizeBytes))}";
             steps.Add(new InstallStep(item.Module.DisplayName, detail, state));
         }
 
@@ -276,7 +277,7 @@ public partial class MainWindow : Window
         {
             steps.Add(new InstallStep(
                 "Remove extra content",
-                $"{cleanupCandidates.Length:N0} item(s) - {FormatBytes(cleanupCandidates.Sum(candidate => candidate.TotalSize))}",
+                $"{cleanupCandidates.Length:N0} item(s) - {FormatBytes(cleanupCandidates.Sum(candidate => candidate.SizeBytes))}",
                 GetCleanupStepState()));
         }
 
@@ -425,7 +426,7 @@ public partial class MainWindow : Window
             .ToHashSet(StringComparer.Ordinal);
 
         return plan.Actions
-            .Where(action => action.Kind is InstallActionKind.Copy or InstallActionKind.Skip)
+            .Where(action => action.Kind is InstallActionKind.PushFile or InstallActionKind.ReplaceFile)
             .Where(action => modulePaths.Contains(action.RelativePath))
             .ToArray();
     }
@@ -451,7 +452,7 @@ public partial class MainWindow : Window
         for (var index = 0; index < _installPlan.Actions.Count; index++)
         {
             var action = _installPlan.Actions[index];
-            if (action.Kind is InstallActionKind.Copy or InstallActionKind.Skip &&
+            if (action.Kind is InstallActionKind.PushFile or InstallActionKind.ReplaceFile &&
                 modulePaths.Contains(action.RelativePath))
             {
                 return index;

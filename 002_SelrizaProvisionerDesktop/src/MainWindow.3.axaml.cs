@@ -8,11 +8,9 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Selriza.Provisioner.Core.Crypto;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 using Selriza.Provisioner.Core.Manifest;
-using Selriza.Provisioner.Core.Safety;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -253,7 +251,7 @@ public partial class MainWindow : Window
 
     private static CleanupCandidate[] GetContentCleanupCandidates(LearningHubRelease release, ReleaseManifest manifest, InstallPlan plan)
     {
-        var contentActions = plan.Actions.Where(action => action.Source != InstallSource.Protected).ToArray();
+        var contentActions = plan.Actions.Where(action => action.Kind == InstallActionKind.RemoveUnexpectedFile).ToArray();
         if (contentActions.Length == 0)
         {
             return [];

@@ -21,34 +21,6 @@ namespace Selriza.Provisioner.Desktop;
 
 public partial class MainWindow : Window
 {
-    private enum WorkflowState
-    {
-        LoadingLibrary,
-        ChooseFolder,
-        Browse,
-        CheckingCache,
-        CacheNeedsDownload,
-        Downloading,
-        Checking,
-        LocalIssue,
-        ConnectHeadset,
-        HeadsetIssue,
-        ReadyToMark,
-        ReviewHeadset,
-        AnalyticsSetup,
-        ReadyToInstall,
-        Installing,
-        Done
-    }
-
-    private enum HeadsetConnectionState
-    {
-        Unknown,
-        Disconnected,
-        Checking,
-        Connected
-    }
-
     private void TrackInstallProgress(InstallProgress progress, string? releaseId, InstallPlan? plan)
     {
         if (progress.Stage.Contains("interrupted", StringComparison.OrdinalIgnoreCase))
@@ -87,7 +59,7 @@ public partial class MainWindow : Window
             }
 
             foreach (var action in plan.Actions.Where(action =>
-                action.Kind is InstallActionKind.CopyFile or InstallActionKind.VerifyFile))
+                action.Kind is InstallActionKind.PushFile or InstallActionKind.ReplaceFile))
             {
                 _completedInstallPaths.Add(GetInstallPathKey(releaseId, action.RelativePath));
             }
@@ -450,12 +422,12 @@ public partial class MainWindow : Window
     private string GetCacheIssueBody()
     {
         var missing = _cacheChecks!.Count(item => item.Status == CacheFileStatus.Missing);
-        var mismatched = _cacheChecks!.Count(item => item.Status == CacheFileStatus.HashMismatch);
+        var mismatched = _cacheChecks!.Count(item => item.Status == CacheFileStatus.Different);
         var parts = new List<string>();
         if (missing > 0) parts.Add($"{missing:N0} missing");
         if (mismatched > 0) parts.Add($"{mismatched:N0} different");
         var affectedModules = _cacheChecks!
-            .Where(item => item.Status is CacheFileStatus.Missing or CacheFileStatus.HashMismatch)
+            .Where(item => item.Status is CacheFileStatus.Missing or CacheFileStatus.Different)
             .Select(item => item.File.ModuleId)
             .Where(id => !string.IsNullOrWhiteSpace(id))
             .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -11,13 +11,6 @@ public partial class MainWindow : Window
     private static readonly TimeSpan HeadsetConnectionCueDuration = TimeSpan.FromSeconds(4.6);
     private static readonly TimeSpan HeadsetConnectionCueInterval = TimeSpan.FromMilliseconds(80);
 
-    private LearningHubRelease? _selectedRelease;
-    private InstallPlan? _installPlan;
-    private InstallProgress? _installProgress;
-    private DateTimeOffset? _installProgressUpdatedAt;
-    private bool _adbUpdateInstalling;
-    private string? _adbUpdateStatus;
-
     private void HandlePlatformToolsProgress(Core.Adb.PlatformToolsInstallProgress item)
     {
         if (!_adbUpdateInstalling)

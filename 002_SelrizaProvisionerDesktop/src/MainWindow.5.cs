@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         {
             details.AppendLine();
             details.AppendLine($"Local check: {_localSummary.Missing} missing, {_localSummary.Failed} failed, {_localSummary.Warnings} metadata-only checks");
-            foreach (var file in _localSummary.Files.Where(static file => file.Status != VerificationStatus.Verified).Take(20))
+            foreach (var file in _localSummary.Files.Where(static file => file.Status != VerificationStatus.UpToDate).Take(20))
                 details.AppendLine($"{file.Status}: {file.RelativePath}");
         }
 
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
             details.AppendLine();
             foreach (var group in _installPlan.Actions.GroupBy(static action => action.Kind).OrderBy(static group => group.Key.ToString()))
                 details.AppendLine($"{group.Key}: {group.Count()}");
-            foreach (var action in _installPlan.Actions.Where(static action => action.Kind == InstallActionKind.DeleteExtra).Take(20))
+            foreach (var action in _installPlan.Actions.Where(static action => action.Kind == InstallActionKind.RemoveUnexpectedFile).Take(20))
                 details.AppendLine($"Extra: {action.RelativePath} ({FormatBytes(action.SizeBytes)})");
         }
 

@@ -13,12 +13,9 @@ using System.ComponentModel;
 using System.Net.Http;
 using Selriza.Provisioner.Core.Catalog;
 using Selriza.Provisioner.Core.Adb;
-using Selriza.Provisioner.Core.Drives;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 using Selriza.Provisioner.Core.Manifest;
-using Selriza.Provisioner.Core.Updates;
-using Selriza.Provisioner.Core.Telemetry;
 using WindowControl = Avalonia.Controls.Window;
 
 namespace Selriza.Provisioner.Desktop;
@@ -50,6 +47,8 @@ public partial class MainWindow : WindowControl
         HeadsetPreflightResult Preflight,
         InstallPlan Plan,
         bool InstallApk);
+
+    private sealed record BatchInstallWork(DeploymentTarget Target, InstallPlan Plan, long TotalBytes, int TotalItems);
 
     private sealed record ModuleSelectionTag(string ReleaseId, string ModuleId);
 

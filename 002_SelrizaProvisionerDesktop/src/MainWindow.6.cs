@@ -7,7 +7,6 @@ using Avalonia.Controls.Documents;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Selriza.Provisioner.Core;
 using Selriza.Provisioner.Core.Adb;
 using Selriza.Provisioner.Core.Catalog;
 using Selriza.Provisioner.Core.Installation;

@@ -6,8 +6,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Selriza.Provisioner.Core.Adb;
 using Selriza.Provisioner.Core.Catalog;
-using Selriza.Provisioner.Core.Diagnostics;
-using ProvisionerCrashReport = Selriza.Provisioner.Core.Diagnostics.CrashReport;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 using System.Diagnostics;
@@ -19,7 +17,7 @@ namespace Selriza.Provisioner.Desktop;
 
 public partial class MainWindow : Window
 {
-    private async Task InstallSelectedAppsAsync()
+    private async Task InstallSelectedAppsAsync(BatchInstallWork[] batchWork, int batchTotalItems, long transferBytes)
     {
         var adb = CreateAdbRunner();
         var output = new List<string>();
@@ -88,18 +86,6 @@ public partial class MainWindow : Window
         await ReleaseProtectedAdbAsync();
         SetState(WorkflowState.Done);
     }
-    private IReadOnlyList<ModuleCard> SharedApps()
-    {
-        var selectedIds = selectedModuleCards
-            .Where(selection => RightContentCatalog.Read(selection.Plan, root) is null)
-            .Select(selection => selection.Module.ModuleId)
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return catalog.Where(module => selectedIds.Contains(module.ModuleId))
-            .Select((module, catalogIndex) =>
-                new ModuleCard(module, catalogIndex, GetModuleTransferActions(module).ToArray(), GetModuleFirstActionIndex(module)))
-            .ToArray();
-    }
-
     private async void InstallAdbUpdate()
     {
         if (IsBusy || _adbUpdateInstalling)
@@ -143,7 +129,7 @@ public partial class MainWindow : Window
             _platformToolsReleaseCheckNote = null;
             _adbUpdateStatus = $"Switching to ADB {installation.Version} and reconnecting...";
             UpdateView();
-            await RefreshAdbEnvironmentAsync();
+            await RefreshEnvironmentAsync();
             if (_adbEnvironment?.ClientVersion != installation.Version
                 || !AreSameExecutable(_adbEnvironment.ClientPath, installation.AdbPath))
                 throw new IOException("The downloaded ADB package was prepared, but the app could not switch to the managed ADB executable.");

@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         try
         {
             environment = await new AdbEnvironmentInspector()
-                .InspectAsync(CreateAdbRunner(), refreshDevices: true);
+                .InspectAsync(CreateAdbRunner(), includeServer: true);
         }
         catch (Exception exception)
         {
@@ -103,4 +103,33 @@ public partial class MainWindow : Window
             ApplyEnvironment(environment, environmentError, latestStable, releaseCheckNote);
         });
     }
+
+    private void ApplyEnvironment(
+        AdbEnvironmentInfo? environment,
+        string? environmentError,
+        PlatformToolsVersion? latestStable,
+        string? releaseCheckNote)
+    {
+        _adbEnvironment = environment;
+        _adbEnvironmentError = environmentError;
+        _latestStablePlatformToolsVersion = latestStable;
+        _platformToolsReleaseCheckNote = releaseCheckNote;
+        UpdateView();
+    }
+
+    /// <summary>An ADB that an earlier update installed is used ahead of any other.</summary>
+    private void ApplyManagedAdbPath()
+    {
+        if (File.Exists(_settings.ManagedAdbPath))
+        {
+            Environment.SetEnvironmentVariable("SELRIZA_ADB", _settings.ManagedAdbPath, EnvironmentVariableTarget.Process);
+        }
+    }
+
+    private static string GetPlatformToolsInstallRoot() => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "Selriza Deployment",
+        "platform-tools");
+
+    private void InstallAdbUpdateClicked(object? sender, RoutedEventArgs e) => InstallAdbUpdate();
 }

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Selriza.Provisioner.Core.Domain;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Selriza.Provisioner.Core;
 using Selriza.Provisioner.Core.Adb;
 using Selriza.Provisioner.Core.Analytics;
 using Selriza.Provisioner.Core.Catalog;
@@ -156,9 +155,9 @@ public partial class MainWindow : Window
             _selectedRelease = GetSelectedReleases().FirstOrDefault();
             LoadCatalog();
             SetState(string.IsNullOrWhiteSpace(_settings.LibraryRoot)
-                ? WorkflowState.CacheFolder
-                : WorkflowState.SelectVersion);
-            _ = RefreshAdbEnvironmentAsync();
+                ? WorkflowState.ChooseFolder
+                : WorkflowState.Browse);
+            _ = RefreshEnvironmentAsync();
         });
     }
 
@@ -166,7 +165,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            _adbEnvironment = await new AdbEnvironmentInspector().InspectAsync(adb);
+            _adbEnvironment = await new AdbEnvironmentInspector().InspectAsync(adb, includeServer: true);
             _adbEnvironmentError = null;
         }
         catch (Exception ex)

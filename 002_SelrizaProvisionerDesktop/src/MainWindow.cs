@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Selriza.Provisioner.Core.Domain;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Text.Json;
-using Selriza.Provisioner.Core;
 
 namespace Selriza.Provisioner.Desktop;
 

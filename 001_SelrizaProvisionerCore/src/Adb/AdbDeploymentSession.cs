@@ -51,10 +51,10 @@ public sealed class AdbDeploymentSession : IDisposable
             }
 
             _progress?.Report(new AdbRecoveryProgress(
-                title: "Protecting headset connection",
-                detail: "Reserving the headset for Selriza Deployment so other Android tools cannot interrupt this update.",
-                currentAttempt: 0,
-                maximumAttempts: 0));
+                Stage: "Protecting headset connection",
+                Message: "Reserving the headset for Selriza Deployment so other Android tools cannot interrupt this update.",
+                Attempt: 0,
+                MaximumAttempts: 0));
 
             // Stop any ordinary Android Studio/platform-tools server on the shared port,
             // then run the protected server for the lifetime of this operation.
@@ -65,10 +65,10 @@ public sealed class AdbDeploymentSession : IDisposable
 
             _isActive = true;
             _progress?.Report(new AdbRecoveryProgress(
-                title: "Headset connection protected",
-                detail: "Selriza Deployment now has an isolated ADB connection. Continuing checks.",
-                currentAttempt: 0,
-                maximumAttempts: 0));
+                Stage: "Headset connection protected",
+                Message: "Selriza Deployment now has an isolated ADB connection. Continuing checks.",
+                Attempt: 0,
+                MaximumAttempts: 0));
 
             return CreateRunner();
         }
@@ -133,10 +133,10 @@ public sealed class AdbDeploymentSession : IDisposable
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 _progress?.Report(new AdbRecoveryProgress(
-                    title: "ADB connection interrupted",
-                    detail: $"The protected headset connection stopped responding. Restarting it now ({attempt} of {maximumAttempts}).",
-                    currentAttempt: attempt,
-                    maximumAttempts: maximumAttempts));
+                    Stage: "ADB connection interrupted",
+                    Message: $"The protected headset connection stopped responding. Restarting it now ({attempt} of {maximumAttempts}).",
+                    Attempt: attempt,
+                    MaximumAttempts: maximumAttempts));
 
                 try
                 {
@@ -144,10 +144,10 @@ public sealed class AdbDeploymentSession : IDisposable
                     await StartProtectedServerAsync(cancellationToken);
                     _isActive = true;
                     _progress?.Report(new AdbRecoveryProgress(
-                        title: "Headset reconnected",
-                        detail: "The protected ADB connection recovered. Resuming the interrupted deployment step.",
-                        currentAttempt: attempt,
-                        maximumAttempts: maximumAttempts));
+                        Stage: "Headset reconnected",
+                        Message: "The protected ADB connection recovered. Resuming the interrupted deployment step.",
+                        Attempt: attempt,
+                        MaximumAttempts: maximumAttempts));
                     return;
                 }
                 catch (Exception error) when (attempt < maximumAttempts)

@@ -129,10 +129,10 @@ public sealed class AdbHeadsetPreflight
         return new HeadsetPreflightResult(
             Serial: serial,
             Model: model,
-            Sdk: sdk,
+            AndroidSdk: sdk,
             PackageInstalled: packageInstalled,
             ContentRootExists: rootExists,
-            WriteProbeSucceeded: writeProbeSucceeded,
+            WriteProbePassed: writeProbeSucceeded,
             FreeSpace: freeSpace,
             Warnings: warnings)
         {

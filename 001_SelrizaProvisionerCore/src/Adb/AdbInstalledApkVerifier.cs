@@ -91,7 +91,7 @@ public sealed class AdbInstalledApkVerifier
 
             var identical = string.Equals(localHash, match.Value, StringComparison.OrdinalIgnoreCase);
             return new InstalledApkVerification(
-                identical ? InstalledApkVerificationStatus.Identical : InstalledApkVerificationStatus.Different,
+                identical ? InstalledApkVerificationStatus.Match : InstalledApkVerificationStatus.Different,
                 identical
                     ? "Installed APK exactly matches the downloaded release APK."
                     : "Installed APK differs from the downloaded release APK, so it will be installed again.",

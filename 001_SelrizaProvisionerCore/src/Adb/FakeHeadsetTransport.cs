@@ -81,7 +81,7 @@ public sealed class FakeHeadsetTransport : IHeadsetTransport
         var stagingRoot = Path.Combine(androidRoot, ".provisioner-staging", manifest.ManifestHash);
         Directory.CreateDirectory(stagingRoot);
         var downloads = plan.Actions
-            .Where(action => action.Kind is InstallActionKind.Copy or InstallActionKind.Update)
+            .Where(action => action.Kind is InstallActionKind.PushFile or InstallActionKind.ReplaceFile)
             .ToArray();
         var removals = plan.Actions
             .Where(action => action.Kind == InstallActionKind.RemoveUnexpectedFile)
@@ -147,7 +147,7 @@ public sealed class FakeHeadsetTransport : IHeadsetTransport
             PackageId: manifest.PackageId,
             Version: manifest.Version,
             ManifestHash: manifest.ManifestHash,
-            AppliedAtUtc: DateTimeOffset.UtcNow,
+            InstalledAtUtc: DateTimeOffset.UtcNow,
             ProvisionerVersion: "0.1.0-local");
         await File.WriteAllTextAsync(
             Path.Combine(androidRoot, ".selriza-release.json"),

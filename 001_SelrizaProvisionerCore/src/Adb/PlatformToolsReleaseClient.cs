@@ -22,7 +22,15 @@ public sealed class PlatformToolsReleaseClient
     /// without it Uri resolution would replace the last segment, so "x.zip" would land under
     /// .../android/ instead of .../repository/.
     /// </summary>
-    private static readonly Uri RepositoryBaseUri = new("https://dl.google.com/android/repository/");
+    private static Uri RepositoryBaseUri => new(
+        Environment.GetEnvironmentVariable(RepositoryVariable)?.Trim() is { Length: > 0 } configured
+            ? configured.TrimEnd('/') + "/"
+            : "https://dl.google.com/android/repository/");
+
+    /// <summary>Points the listing and its relative archive urls at another repository folder.</summary>
+    private const string RepositoryVariable = "SELRIZA_PLATFORM_TOOLS_REPOSITORY";
+
+    private static string RepositoryUrl => new Uri(RepositoryBaseUri, "repository2-1.xml").ToString();
     private readonly HttpClient _httpClient;
 
     /// <summary>
@@ -42,7 +50,7 @@ public sealed class PlatformToolsReleaseClient
         // Network failures and timeouts from GetStringAsync reach the caller unchanged; only a
         // listing with no qualifying release is turned into InvalidDataException below.
         var version = ParseLatestStableVersion(await _httpClient.GetStringAsync(
-            OfficialRepositoryUrl,
+            RepositoryUrl,
             cancellationToken));
         if (version is null)
         {
@@ -57,7 +65,7 @@ public sealed class PlatformToolsReleaseClient
         CancellationToken cancellationToken = default)
     {
         return ParseLatestStablePackage(
-            await _httpClient.GetStringAsync(OfficialRepositoryUrl, cancellationToken),
+            await _httpClient.GetStringAsync(RepositoryUrl, cancellationToken),
             host) ?? throw new InvalidDataException(
                 $"Google's Android SDK repository did not contain a stable Platform Tools package for {host}.");
     }

@@ -23,8 +23,8 @@ public sealed class LocalCatalogReader
                 app.DisplayName,
                 app.Version,
                 app.SourceRoot,
-                RootExists: false,
-                TotalBytes: 0,
+                SourceExists: false,
+                TotalSizeBytes: 0,
                 FileCount: 0,
                 Modules: []);
         }
@@ -40,8 +40,8 @@ public sealed class LocalCatalogReader
             app.DisplayName,
             app.Version,
             app.SourceRoot,
-            RootExists: true,
-            TotalBytes: files.Sum(file => file.Length),
+            SourceExists: true,
+            TotalSizeBytes: files.Sum(file => file.Length),
             FileCount: files.Length,
             Modules: modules);
     }
@@ -84,7 +84,7 @@ public sealed class LocalCatalogReader
                 Folder: folder,
                 Description: GetString(moduleElement, "description"),
                 Enabled: GetBool(moduleElement, "enabled"),
-                TotalBytes: moduleFiles.Sum(file => file.Length),
+                SizeBytes: moduleFiles.Sum(file => file.Length),
                 FileCount: moduleFiles.Length));
         }
 

@@ -36,7 +36,7 @@ public sealed record InstallProgress(
 public sealed record InstallPlan(IReadOnlyList<InstallAction> Actions)
 {
     public long TransferBytes => Actions
-        .Where(action => action.Kind is InstallActionKind.DownloadDatapack or InstallActionKind.ReplaceDatapack)
+        .Where(action => action.Kind is InstallActionKind.PushFile or InstallActionKind.ReplaceFile)
         .Sum(action => action.SizeBytes);
 
     public long RemovalBytes => Actions

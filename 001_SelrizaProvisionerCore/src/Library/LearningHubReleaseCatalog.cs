@@ -26,6 +26,14 @@ public sealed record LearningHubApp(
     LearningHubLayout Layout);
 
 /// <summary>
+/// ContentRoot is the folder inside the release that holds the app's content, and ModuleRoot the
+/// folder inside it that holds one folder per module.
+/// </summary>
+public sealed record LearningHubLayout(
+    string ContentRoot,
+    string ModuleRoot);
+
+/// <summary>
 /// FileCount and TotalBytes are stored as given; nothing here checks them against the release's
 /// Files list.
 /// </summary>
@@ -41,3 +49,21 @@ public sealed record LearningHubModule(
     string Key,
     string DisplayName,
     string Folder);
+
+/// <summary>
+/// One published file: FileKind is "apk", "shared" or "module", and ModuleId names the module
+/// that a module file belongs to.
+/// </summary>
+public sealed record LearningHubFile(
+    string RelativePath,
+    string FileKind,
+    long SizeBytes,
+    string Sha256,
+    string DownloadUrl,
+    string? ModuleId = null,
+    string? QuickFingerprint = null,
+    string? VerificationPath = null);
+
+public sealed record LearningHubTenant(
+    string Code,
+    string Name);

@@ -42,6 +42,17 @@ public sealed record DownloadDiagnostic(
     string? RequestId);
 
 /// <summary>
+/// Counts across the whole selection; RelativePath is null for a report that names no file.
+/// </summary>
+public sealed record DownloadProgress(
+    string Stage,
+    string? RelativePath,
+    int CompletedFiles,
+    int TotalFiles,
+    long CompletedBytes,
+    long TotalBytes);
+
+/// <summary>
 /// Record value equality compares both the file and its status.
 /// </summary>
 public sealed record CacheFileCheck(LearningHubFile File, CacheFileStatus Status);

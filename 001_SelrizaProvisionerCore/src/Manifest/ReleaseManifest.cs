@@ -28,4 +28,11 @@ public sealed record ReleaseManifest
     /// </summary>
     [JsonIgnore]
     public bool HasCryptographicHashes => Files.All(file => !string.IsNullOrWhiteSpace(file.Sha256));
+
+    /// <summary>
+    /// Where a published file lands under AndroidContentRoot: the path of the manifest file built
+    /// from it, or its own path when the manifest holds none.
+    /// </summary>
+    public string GetInstallRelativePath(Library.LearningHubFile file)
+        => Files.FirstOrDefault(item => item.SourceRelativePath == file.RelativePath)?.RelativePath ?? file.RelativePath;
 }
