@@ -50,6 +50,9 @@ public partial class MainWindow : WindowControl
 
     private sealed record BatchInstallWork(DeploymentTarget Target, InstallPlan Plan, long TotalBytes, int TotalItems);
 
+    /// <summary>The app library as last loaded from Learning Hub, kept in the download folder.</summary>
+    internal sealed record SavedLibrary(DateTimeOffset SavedAt, LearningHubReleaseCatalog Library);
+
     private sealed record ModuleSelectionTag(string ReleaseId, string ModuleId);
 
     private sealed record ModuleBulkSelectionTag(string ReleaseId, bool SelectAll);

@@ -5,12 +5,6 @@ namespace Selriza.Provisioner.Desktop;
 
 public partial class MainWindow
 {
-    private Task LoadLibraryWithOfflineFallbackAsync() => throw new NotImplementedException("issue 3");
-    private void ShowAccessKeyOverlay(bool rejected) => throw new NotImplementedException("issue 3");
-    private void SaveAccessKeyClicked(object? sender, RoutedEventArgs e) => throw new NotImplementedException("issue 3");
-    private void CancelAccessKeyClicked(object? sender, RoutedEventArgs e) => throw new NotImplementedException("issue 3");
-    private void ChangeAccessKeyClicked(object? sender, RoutedEventArgs e) => throw new NotImplementedException("issue 3");
-    private void AccessKeyInputKeyDown(object? sender, KeyEventArgs e) => throw new NotImplementedException("issue 3");
     private Task RunAutomaticChecksAsync() => throw new NotImplementedException("issue 5");
     private Task RunBatchAutomaticChecksAsync() => throw new NotImplementedException("issue 5");
     private static string GetTopLevelGroup(string relativePath, string contentRoot) => throw new NotImplementedException("issue 5");

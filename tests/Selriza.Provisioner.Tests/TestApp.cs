@@ -4,6 +4,7 @@ using Selriza.Provisioner.Desktop;
 using Selriza.Provisioner.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Selriza.Provisioner.Tests;
 

@@ -1,0 +1,170 @@
+#!/usr/bin/env python3
+"""Stand-in for Learning Hub, the content server that publishes app releases (not the real service).
+
+It builds its release catalogue at start from the sample apps under content/ (one folder per app
+with an app.json; sizes and SHA-256 computed from the files), serves the catalogue and the tenants
+to the one access key it was started with (401 to any other), and serves the release files, the
+Platform Tools repository and the app update feed from disk with HTTP Range support.
+"""
+import argparse, hashlib, json, os, re, secrets, sys, urllib.parse
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+HERE = os.path.dirname(os.path.abspath(__file__))
+LARGE_FILE_BYTES = 17 * 1024 * 1024
+
+
+def sha256(path):
+    digest = hashlib.sha256()
+    with open(path, "rb") as handle:
+        for block in iter(lambda: handle.read(1 << 20), b""):
+            digest.update(block)
+    return digest.hexdigest()
+
+
+def make_large_file(path):
+    """The one large sample file is made at start, never committed, so that ranged downloads run."""
+    if os.path.exists(path) and os.path.getsize(path) == LARGE_FILE_BYTES:
+        return
+    os.makedirs(os.path.dirname(path), exist_ok=True)
+    block = hashlib.sha256(b"selriza sample").digest() * (1 << 15)
+    with open(path, "wb") as handle:
+        for _ in range(LARGE_FILE_BYTES // len(block)):
+            handle.write(block)
+
+
+def build_catalogue(content_root, base_url):
+    releases = []
+    for app_key in sorted(os.listdir(content_root)):
+        app_dir = os.path.join(content_root, app_key)
+        meta_path = os.path.join(app_dir, "app.json")
+        if not os.path.isfile(meta_path):
+            continue
+        with open(meta_path) as handle:
+            meta = json.load(handle)
+        files_dir = os.path.join(app_dir, "files")
+        if meta.get("largeFile"):
+            make_large_file(os.path.join(files_dir, meta["largeFile"]))
+        layout = meta["layout"]
+        modules = [{"id": f"{app_key}-{m['key']}", "key": m["key"], "displayName": m["displayName"],
+                    "folder": f"{layout['moduleRoot']}/{m['folder']}"} for m in meta["modules"]]
+        files = []
+        for folder, _, names in os.walk(files_dir):
+            for name in names:
+                path = os.path.join(folder, name)
+                relative = os.path.relpath(path, files_dir).replace(os.sep, "/")
+                module_id = None
+                for module in modules:
+                    if relative.startswith(f"{layout['contentRoot']}/{module['folder']}/"):
+                        module_id = module["id"]
+                kind = "apk" if relative.endswith(".apk") else "module" if module_id else "shared"
+                files.append({"relativePath": relative, "fileKind": kind, "sizeBytes": os.path.getsize(path),
+                              "sha256": sha256(path), "moduleId": module_id,
+                              "downloadUrl": f"{base_url}/files/{app_key}/{urllib.parse.quote(relative)}"})
+        files.sort(key=lambda item: item["relativePath"])
+        manifest_hash = hashlib.sha256("".join(f"{f['relativePath']}:{f['sha256']}\n" for f in files).encode()).hexdigest()
+        releases.append({
+            "id": f"{app_key}-{meta['version']}",
+            "manifestHash": manifest_hash,
+            "app": {"key": app_key, "displayName": meta["displayName"], "packageId": meta["packageId"],
+                    "androidContentRoot": f"/storage/emulated/0/Android/obb/{meta['packageId']}", "layout": layout},
+            "build": {"version": meta["version"], "channel": meta["channel"], "status": "verified",
+                      "fileCount": len(files), "totalBytes": sum(f["sizeBytes"] for f in files)},
+            "modules": modules,
+            "files": files,
+        })
+    return {"schemaVersion": 1, "releases": releases}
+
+
+class Handler(BaseHTTPRequestHandler):
+    server_version = "LearningHubStandIn/1"
+
+    def do_GET(self):
+        path = urllib.parse.unquote(urllib.parse.urlparse(self.path).path)
+        if path == "/api/provisioner/releases":
+            return self.send_json(self.server.catalogue) if self.authorized() else self.refuse()
+        if path == "/api/provisioner/tenants":
+            return self.send_json(self.server.tenants()) if self.authorized() else self.refuse()
+        for prefix, root in self.server.static_roots.items():
+            if path.startswith(prefix):
+                return self.send_file(root, path[len(prefix):])
+        self.send_error(404)
+
+    def authorized(self):
+        return self.headers.get("Authorization", "") == f"Bearer {self.server.key}"
+
+    def refuse(self):
+        self.send_json({"error": "The access key was not accepted."}, 401)
+
+    def send_json(self, value, status=200):
+        body = json.dumps(value).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def send_file(self, root, relative):
+        path = os.path.realpath(os.path.join(root, relative))
+        if not path.startswith(os.path.realpath(root) + os.sep) or not os.path.isfile(path):
+            return self.send_error(404)
+        size = os.path.getsize(path)
+        start, end = 0, size - 1
+        match = re.fullmatch(r"bytes=(\d+)-(\d*)", self.headers.get("Range", ""))
+        if match:
+            start = int(match.group(1))
+            end = min(int(match.group(2)) if match.group(2) else size - 1, size - 1)
+            if start > end:
+                self.send_response(416)
+                self.send_header("Content-Range", f"bytes */{size}")
+                return self.end_headers()
+        self.send_response(206 if match else 200)
+        self.send_header("Content-Length", str(end - start + 1))
+        self.send_header("Accept-Ranges", "bytes")
+        if match:
+            self.send_header("Content-Range", f"bytes {start}-{end}/{size}")
+        self.end_headers()
+        with open(path, "rb") as handle:
+            handle.seek(start)
+            remaining = end - start + 1
+            while remaining > 0:
+                block = handle.read(min(remaining, 1 << 20))
+                if not block:
+                    break
+                self.wfile.write(block)
+                remaining -= len(block)
+
+    def log_message(self, format, *args):
+        pass
+
+
+class LearningHub(ThreadingHTTPServer):
+    daemon_threads = True
+
+    def tenants(self):
+        return {"tenants": []}
+
+
+def main():
+    parser = argparse.ArgumentParser(description=__doc__)
+    parser.add_argument("--port", type=int, default=0)
+    parser.add_argument("--key", default=None, help="the one access key accepted (a new one by default)")
+    parser.add_argument("--content", default=os.path.join(HERE, "content"))
+    parser.add_argument("--ready-file", help="written with the base URL and key once serving")
+    args = parser.parse_args()
+
+    server = LearningHub(("127.0.0.1", args.port), Handler)
+    base_url = f"http://127.0.0.1:{server.server_address[1]}"
+    server.key = args.key or "lhk_" + secrets.token_hex(12)
+    server.static_roots = {f"/files/{name}/": os.path.join(args.content, name, "files")
+                           for name in os.listdir(args.content)}
+    server.catalogue = build_catalogue(args.content, base_url)
+    if args.ready_file:
+        with open(args.ready_file + ".tmp", "w") as handle:
+            json.dump({"baseUrl": base_url, "key": server.key}, handle)
+        os.replace(args.ready_file + ".tmp", args.ready_file)
+    print(f"Learning Hub stand-in on {base_url}, access key {server.key}", flush=True)
+    server.serve_forever()
+
+
+if __name__ == "__main__":
+    sys.exit(main())

@@ -1,0 +1,93 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Selriza.Provisioner.Core.Library;
+using Selriza.Provisioner.Desktop;
+
+namespace Selriza.Provisioner.Tests;
+
+public class LibraryTests : IClassFixture<LibraryTests.HubFixture>
+{
+    public sealed class HubFixture : IDisposable
+    {
+        public LearningHubStandIn Hub { get; } = new();
+        public void Dispose() => Hub.Dispose();
+    }
+
+    private readonly LearningHubStandIn _hub;
+
+    public LibraryTests(HubFixture fixture) => _hub = fixture.Hub;
+
+    private string Endpoint => _hub.BaseUrl + "/api/provisioner/releases";
+
+    private static string[] CardTexts(Window window) => window.FindControl<StackPanel>("ReleaseListPanel")!
+        .GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text ?? "").ToArray();
+
+    private static MainWindow Open()
+    {
+        var window = new MainWindow();
+        window.Show();
+        return window;
+    }
+
+    [AvaloniaFact]
+    public async Task LibraryLoadsAsCardsWithTheSavedKey()
+    {
+        new Workspace(Endpoint);
+        var window = Open();
+
+        await Workspace.WaitUntil(() => CardTexts(window).Contains("Surgical VR"));
+
+        var texts = CardTexts(window);
+        Assert.Contains("Selriza 360", texts);
+        Assert.Contains("Version 1.8.2 - 2 modules - 17 MB", texts);
+        Assert.False(window.FindControl<Border>("OfflineModeBorder")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task AccessKeyIsAskedForRefusedWhenEmptyAndSavedWhenAccepted()
+    {
+        new Workspace(Endpoint, saveKey: false);
+        var window = Open();
+        var overlay = window.FindControl<Border>("AccessKeyOverlay")!;
+        var input = window.FindControl<TextBox>("AccessKeyInput")!;
+        var save = window.FindControl<Button>("AccessKeySaveButton")!;
+        var message = window.FindControl<TextBlock>("AccessKeyMessageText")!;
+        await Workspace.WaitUntil(() => overlay.IsVisible);
+        Assert.NotEqual(ProvisionerApiKey.RejectedMessage, message.Text);
+
+        save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(window.FindControl<TextBlock>("AccessKeyErrorText")!.IsVisible);
+
+        input.Text = "wrong";
+        save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Workspace.WaitUntil(() => overlay.IsVisible && message.Text == ProvisionerApiKey.RejectedMessage);
+
+        input.Text = LearningHubStandIn.Key;
+        save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Workspace.WaitUntil(() => CardTexts(window).Contains("Selriza 360"));
+        Assert.False(overlay.IsVisible);
+        Assert.Equal(LearningHubStandIn.Key, ProvisionerKeyStore.Read());
+    }
+
+    [AvaloniaFact]
+    public async Task UnreachableLearningHubUsesTheCatalogueSavedInTheDownloadFolder()
+    {
+        var workspace = new Workspace(Endpoint);
+        var online = Open();
+        await Workspace.WaitUntil(() => CardTexts(online).Contains("Surgical VR"));
+        online.Close();
+
+        workspace.WriteSettings(new Dictionary<string, object?>
+        {
+            ["libraryEndpoint"] = "http://127.0.0.1:9/api/provisioner/releases",
+            ["libraryRoot"] = workspace.Downloads,
+        });
+        var offline = Open();
+        var banner = offline.FindControl<Border>("OfflineModeBorder")!;
+
+        await Workspace.WaitUntil(() => banner.IsVisible && CardTexts(offline).Contains("Surgical VR"));
+        Assert.Contains("using release information saved", offline.FindControl<TextBlock>("OfflineModeText")!.Text);
+    }
+}
