@@ -23,38 +23,24 @@ public partial class MainWindow : Window
     private async Task InstallSelectedCoreAsync()
     {
         var runner = CreateAdbRunner();
-        var transport = new AdbHeadsetTransport(runner, _selectedSerial)
+        var transport = new AdbHeadsetTransport(runner, _selectedSerial!)
         {
             InstallApk = _installApk
         };
-        var progress = new Progress<InstallProgress>(progress =>
-        {
-            Dispatcher.UIThread.Post(() =>
-            {
-                _installProgress = progress;
-                _installProgressUpdatedAt = DateTimeOffset.Now;
-                TrackInstallProgress(progress, _selectedRelease?.Id, _installPlan);
-                TrackInstallTransferRate(progress);
-                UpdateInstallStageText();
-                UpdateInstallProgressView();
-                RenderInstallMap();
-            });
-        });
+        var progress = new Progress<InstallProgress>(HandleInstallProgress);
         await transport.InstallAsync(_manifest!, GetApp().SourceRoot, GetExecutionPlan(_selectedRelease?.Id, null), progress);
         await RemoveSelectedAppsAsync(transport, progress);
 
         _installProgress = new InstallProgress("Allowing shared storage", $"Allowing shared analytics storage for {_manifest!.PackageId}", null, 1, 1, 0L, 0L);
         UpdateInstallStageText();
         UpdateInstallProgressView();
-        try
+        _sharedStorageAccessStatus = await CheckSharedStorageAccessAsync(transport, _manifest!.PackageId);
+        if (_analyticsState is not null)
         {
-            var accessResult = await transport.GrantSharedStorageAccessAsync(_manifest!.PackageId);
-            _sharedStorageAccessStatus = $"Shared analytics storage allowed for {accessResult.PackageId}.";
+            await transport.WriteAnalyticsStateAsync(_analyticsState);
         }
-        catch (Exception ex)
-        {
-            _sharedStorageAccessStatus = $"Warning: shared analytics storage was not allowed for {_manifest!.PackageId}. {ex.Message}";
-        }
+
+        SaveSettings();
         await ReleaseProtectedAdbAsync();
         SetState(WorkflowState.Done);
     }

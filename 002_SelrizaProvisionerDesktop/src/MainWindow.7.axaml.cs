@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             var workByteOffset = completedBytes;
             var workItemOffset = completedItems;
             var target = work.Target;
-            var protocol = new AdbHeadsetTransport(adb, _selectedSerial) { InstallApk = target.InstallApk };
+            var protocol = new AdbHeadsetTransport(adb, _selectedSerial!) { InstallApk = target.InstallApk };
             _activeInstallReleaseId = target.Release.Id;
             _installProgress = new InstallProgress(
                 "Updating app",
@@ -60,19 +60,11 @@ public partial class MainWindow : Window
                 RenderInstallMap();
             }));
             await protocol.InstallAsync(target.Manifest, target.App.SourceRoot, work.Plan, progress);
-            try
-            {
-                var sharedStorage = await protocol.GrantSharedStorageAccessAsync(target.Manifest.PackageId);
-                output.Add($"Shared analytics storage allowed for {sharedStorage.PackageId}.");
-            }
-            catch (Exception ex)
-            {
-                output.Add($"Warning: shared analytics storage was not allowed for {target.Manifest.PackageId}. {ex.Message}");
-            }
+            output.Add(await CheckSharedStorageAccessAsync(protocol, target.Manifest.PackageId) ?? "");
             completedBytes += work.TotalBytes;
             completedItems += work.TotalItems;
         }
-        var protectedProtocol = new AdbHeadsetTransport(adb, _selectedSerial);
+        var protectedProtocol = new AdbHeadsetTransport(adb, _selectedSerial!);
         await RemoveSelectedAppsAsync(protectedProtocol, new Progress<InstallProgress>(item => Dispatcher.UIThread.Post(() =>
         {
             _installProgress = item with { CompletedItems = batchTotalItems, TotalItems = batchTotalItems, CompletedBytes = transferBytes, TotalBytes = transferBytes };
@@ -80,6 +72,12 @@ public partial class MainWindow : Window
             UpdateInstallStageText();
             UpdateInstallProgressView();
         })));
+        if (_analyticsState is not null)
+        {
+            await protectedProtocol.WriteAnalyticsStateAsync(_analyticsState);
+        }
+
+        SaveSettings();
         _sharedStorageAccessStatus = string.Join(" ", output);
         _appInstallCompleted = true;
         _activeInstallReleaseId = null;
@@ -97,15 +95,7 @@ public partial class MainWindow : Window
         try
         {
             var installer = new PlatformToolsInstaller();
-            var progress = new Progress<PlatformToolsInstallProgress>(item =>
-            {
-                if (!_adbUpdateInstalling)
-                    return;
-                _adbUpdateStatus = item.TotalBytes > 0
-                    ? $"{item.Message} {FormatBytes(item.BytesReceived)} of {FormatBytes(item.TotalBytes)}"
-                    : item.Message;
-                UpdateView();
-            });
+            var progress = new Progress<PlatformToolsInstallProgress>(HandlePlatformToolsProgress);
             var installation = await installer.InstallLatestAsync(GetPlatformToolsInstallRoot(), PlatformToolsInstaller.GetCurrentHost(), progress);
             try
             {

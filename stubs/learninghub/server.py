@@ -3,7 +3,8 @@
 
 It builds its release catalogue at start from the sample apps under content/ (one folder per app
 with an app.json; sizes and SHA-256 computed from the files), serves the catalogue and the tenants
-to the one access key it was started with (401 to any other), and serves the release files, the
+(from tenants.json) to the one access key it was started with (401 to any other; a key started
+as one tenant's gets only that tenant), and serves the release files, the
 Platform Tools repository and the app update feed from disk with HTTP Range support.
 """
 import argparse, hashlib, json, os, re, secrets, sys, urllib.parse
@@ -141,13 +142,19 @@ class LearningHub(ThreadingHTTPServer):
     daemon_threads = True
 
     def tenants(self):
-        return {"tenants": []}
+        """Every tenant, or only its own to a key that was started as one tenant's."""
+        with open(os.path.join(HERE, "tenants.json")) as handle:
+            tenants = json.load(handle)
+        if self.key_tenant is None:
+            return {"tenants": tenants, "keyTenantCode": None}
+        return {"tenants": [t for t in tenants if t["code"] == self.key_tenant], "keyTenantCode": self.key_tenant}
 
 
 def main():
     parser = argparse.ArgumentParser(description=__doc__)
     parser.add_argument("--port", type=int, default=0)
     parser.add_argument("--key", default=None, help="the one access key accepted (a new one by default)")
+    parser.add_argument("--tenant", default=None, help="the access key belongs to this tenant (a code in tenants.json)")
     parser.add_argument("--content", default=os.path.join(HERE, "content"))
     parser.add_argument("--ready-file", help="written with the base URL and key once serving")
     args = parser.parse_args()
@@ -155,6 +162,7 @@ def main():
     server = LearningHub(("127.0.0.1", args.port), Handler)
     base_url = f"http://127.0.0.1:{server.server_address[1]}"
     server.key = args.key or "lhk_" + secrets.token_hex(12)
+    server.key_tenant = args.tenant
     server.static_roots = {f"/files/{name}/": os.path.join(args.content, name, "files")
                            for name in os.listdir(args.content)}
     server.catalogue = build_catalogue(args.content, base_url)

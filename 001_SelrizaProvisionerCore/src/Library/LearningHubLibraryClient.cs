@@ -1,5 +1,5 @@
 /*
- * Fetches the app release catalog from an endpoint with an HTTP GET and deserializes it into
+ * Fetches the app release catalog (and the tenants) from an endpoint with an HTTP GET and deserializes it into
  * LearningHubReleaseCatalog, matching property names case-insensitively. The constructor fixes the
  * HttpClient and the access key for the lifetime of the instance; when no key is passed, it uses
  * ProvisionerKeyStore.Read.
@@ -23,9 +23,21 @@ public sealed class LearningHubLibraryClient
     private readonly HttpClient _httpClient;
     private readonly string? _apiKey;
 
-    public async Task<LearningHubReleaseCatalog> GetReleasesAsync(
+    public Task<LearningHubReleaseCatalog> GetReleasesAsync(
         string endpoint,
         CancellationToken cancellationToken = default)
+        => GetAsync<LearningHubReleaseCatalog>(endpoint, "the app library", cancellationToken);
+
+    /// <summary>The tenants this access key may set up headsets for.</summary>
+    public Task<LearningHubTenantList> GetTenantsAsync(
+        string endpoint,
+        CancellationToken cancellationToken = default)
+        => GetAsync<LearningHubTenantList>(endpoint, "the tenants", cancellationToken);
+
+    private async Task<T> GetAsync<T>(
+        string endpoint,
+        string what,
+        CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
         // A null or blank key sends no Authorization header, so the request goes out without
@@ -49,16 +61,16 @@ public sealed class LearningHubLibraryClient
         if (!response.IsSuccessStatusCode)
         {
             throw new HttpRequestException(
-                $"Learning Hub could not load the app library ({(int)response.StatusCode}).");
+                $"Learning Hub could not load {what} ({(int)response.StatusCode}).");
         }
 
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         // A JSON null body deserializes to null and is turned into InvalidOperationException here.
-        return await System.Text.Json.JsonSerializer.DeserializeAsync<LearningHubReleaseCatalog>(
+        return await System.Text.Json.JsonSerializer.DeserializeAsync<T>(
             stream,
             JsonOptions,
             cancellationToken)
-            ?? throw new InvalidOperationException("Learning Hub returned an empty app library.");
+            ?? throw new InvalidOperationException($"Learning Hub returned an empty answer for {what}.");
     }
 
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()

@@ -67,3 +67,8 @@ public sealed record LearningHubFile(
 public sealed record LearningHubTenant(
     string Code,
     string Name);
+
+/// <summary>KeyTenantCode is set when the access key belongs to one tenant, which is then the only one.</summary>
+public sealed record LearningHubTenantList(
+    IReadOnlyList<LearningHubTenant> Tenants,
+    string? KeyTenantCode = null);

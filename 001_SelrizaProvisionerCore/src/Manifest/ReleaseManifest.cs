@@ -29,10 +29,55 @@ public sealed record ReleaseManifest
     [JsonIgnore]
     public bool HasCryptographicHashes => Files.All(file => !string.IsNullOrWhiteSpace(file.Sha256));
 
+    /// <summary>The folder of the release that is copied to AndroidContentRoot.</summary>
+    public string SourceContentRoot { get; init; } = "";
+
     /// <summary>
-    /// Where a published file lands under AndroidContentRoot: the path of the manifest file built
-    /// from it, or its own path when the manifest holds none.
+    /// Where a published file lands under AndroidContentRoot: its path inside SourceContentRoot.
     /// </summary>
     public string GetInstallRelativePath(Library.LearningHubFile file)
-        => Files.FirstOrDefault(item => item.SourceRelativePath == file.RelativePath)?.RelativePath ?? file.RelativePath;
+    {
+        var prefix = SourceContentRoot.Trim('/') + "/";
+        var path = file.RelativePath.Replace('\\', '/');
+        return prefix.Length > 1 && path.StartsWith(prefix, StringComparison.Ordinal) ? path[prefix.Length..] : path;
+    }
+
+    /// <summary>
+    /// The manifest of the given files of a release: the APK is installed, every other file is
+    /// copied to the headset's content root at its install path.
+    /// </summary>
+    public static ReleaseManifest FromRelease(Library.LearningHubRelease release, IEnumerable<Library.LearningHubFile> files)
+    {
+        var manifest = new ReleaseManifest
+        {
+            AppKey = release.App.Key,
+            DisplayName = release.App.DisplayName,
+            PackageId = release.App.PackageId,
+            Version = release.Build.Version,
+            Channel = release.Build.Channel,
+            AndroidContentRoot = release.App.AndroidContentRoot,
+            CreatedAtUtc = DateTimeOffset.UtcNow,
+            ManifestHash = release.ManifestHash,
+            SourceContentRoot = release.App.Layout.ContentRoot,
+            Files = []
+        };
+        return manifest with
+        {
+            Files = files.Select(file =>
+            {
+                var isApk = string.Equals(file.FileKind, "apk", StringComparison.OrdinalIgnoreCase);
+                return new ReleaseFile(
+                    isApk ? file.RelativePath : manifest.GetInstallRelativePath(file),
+                    file.SizeBytes,
+                    file.Sha256,
+                    isApk ? "android_apk" : "android_content")
+                {
+                    SourceRelativePath = file.RelativePath,
+                    QuickFingerprint = file.QuickFingerprint,
+                    VerificationPath = file.VerificationPath,
+                    ModuleId = file.ModuleId
+                };
+            }).ToArray()
+        };
+    }
 }
