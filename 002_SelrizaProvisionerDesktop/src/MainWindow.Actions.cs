@@ -78,7 +78,7 @@ public partial class MainWindow
             ? new GridLength(1, GridUnitType.Star)
             : new GridLength(0);
         InstallMapTitleText.Text = _state == WorkflowState.Checking ? "Checking selected content" : "Update path";
-        CleanupReviewPanel.IsVisible = _state is WorkflowState.ReviewHeadset or WorkflowState.ReadyToInstall
+        CleanupReviewPanel.IsVisible = _state is WorkflowState.ReadyToMark or WorkflowState.ReviewHeadset or WorkflowState.ReadyToInstall
                                        && GetCleanupCandidates().Length > 0;
         AnalyticsSetupPanel.IsVisible = _state == WorkflowState.AnalyticsSetup;
         DetailsBorder.IsVisible = DetailsBox.IsVisible;
