@@ -19,23 +19,13 @@ public class LibraryTests : IClassFixture<LibraryTests.HubFixture>
 
     public LibraryTests(HubFixture fixture) => _hub = fixture.Hub;
 
-    private string Endpoint => _hub.BaseUrl + "/api/provisioner/releases";
-
     private static string[] CardTexts(Window window) => window.FindControl<StackPanel>("ReleaseListPanel")!
         .GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text ?? "").ToArray();
-
-    private static MainWindow Open()
-    {
-        var window = new MainWindow();
-        window.Show();
-        return window;
-    }
 
     [AvaloniaFact]
     public async Task LibraryLoadsAsCardsWithTheSavedKey()
     {
-        new Workspace(Endpoint);
-        var window = Open();
+        var window = new Workspace(_hub).Open();
 
         await Workspace.WaitUntil(() => CardTexts(window).Contains("Surgical VR"));
 
@@ -48,8 +38,7 @@ public class LibraryTests : IClassFixture<LibraryTests.HubFixture>
     [AvaloniaFact]
     public async Task AccessKeyIsAskedForRefusedWhenEmptyAndSavedWhenAccepted()
     {
-        new Workspace(Endpoint, saveKey: false);
-        var window = Open();
+        var window = new Workspace(_hub, saveKey: false).Open();
         var overlay = window.FindControl<Border>("AccessKeyOverlay")!;
         var input = window.FindControl<TextBox>("AccessKeyInput")!;
         var save = window.FindControl<Button>("AccessKeySaveButton")!;
@@ -74,17 +63,14 @@ public class LibraryTests : IClassFixture<LibraryTests.HubFixture>
     [AvaloniaFact]
     public async Task UnreachableLearningHubUsesTheCatalogueSavedInTheDownloadFolder()
     {
-        var workspace = new Workspace(Endpoint);
-        var online = Open();
+        var workspace = new Workspace(_hub);
+        var online = workspace.Open();
         await Workspace.WaitUntil(() => CardTexts(online).Contains("Surgical VR"));
         online.Close();
 
-        workspace.WriteSettings(new Dictionary<string, object?>
-        {
-            ["libraryEndpoint"] = "http://127.0.0.1:9/api/provisioner/releases",
-            ["libraryRoot"] = workspace.Downloads,
-        });
-        var offline = Open();
+        workspace.Settings["libraryEndpoint"] = "http://127.0.0.1:9/api/provisioner/releases";
+        workspace.WriteSettings();
+        var offline = workspace.Open();
         var banner = offline.FindControl<Border>("OfflineModeBorder")!;
 
         await Workspace.WaitUntil(() => banner.IsVisible && CardTexts(offline).Contains("Surgical VR"));

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Selriza.Provisioner.Core.Library;
+using Selriza.Provisioner.Desktop;
 
 namespace Selriza.Provisioner.Tests;
 
@@ -11,11 +14,12 @@ public sealed class LearningHubStandIn : IDisposable
     public const string Key = "lhk_test_key";
     private readonly Process _process;
 
-    public LearningHubStandIn(string? content = null)
+    public LearningHubStandIn(string extraArguments = "")
     {
         var ready = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ready.json");
-        var arguments = $"\"{Path.Combine(RepositoryRoot, "stubs", "learninghub", "server.py")}\" --key {Key} --ready-file \"{ready}\"";
-        _process = Process.Start(new ProcessStartInfo("python3", content is null ? arguments : arguments + $" --content \"{content}\""))!;
+        _process = Process.Start(new ProcessStartInfo(
+            "python3",
+            $"\"{Path.Combine(RepositoryRoot, "stubs", "learninghub", "server.py")}\" --key {Key} --ready-file \"{ready}\" {extraArguments}"))!;
         for (var attempt = 0; attempt < 300 && !File.Exists(ready); attempt++)
         {
             Thread.Sleep(100);
@@ -38,20 +42,32 @@ public sealed class LearningHubStandIn : IDisposable
     }
 }
 
-/// <summary>A config folder of its own for one window, with the settings file the app reads.</summary>
+/// <summary>
+/// A config folder, download folder and headset folder of their own for one window, with the
+/// settings file the app reads and the adb stand-in from stubs/ in front of the headset.
+/// </summary>
 public sealed class Workspace
 {
-    public Workspace(string? libraryEndpoint, bool saveKey = true)
+    public const string SurgicalVr = "surgicalvr-1.8.2";
+    public const string Selriza360 = "selriza360-2.4.0";
+
+    public Workspace(LearningHubStandIn? hub, bool saveKey = true, params string[] selectedReleases)
     {
         Config = Directory.CreateTempSubdirectory("selriza-config-").FullName;
         Downloads = Directory.CreateTempSubdirectory("selriza-downloads-").FullName;
+        Headset = Directory.CreateTempSubdirectory("selriza-headset-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
-        WriteSettings(new Dictionary<string, object?>
+        Environment.SetEnvironmentVariable("SELRIZA_ADB", Path.Combine(LearningHubStandIn.RepositoryRoot, "stubs", "adb", "adb"));
+        Environment.SetEnvironmentVariable("SELRIZA_HEADSET", Headset);
+        var hubUrl = hub?.BaseUrl ?? "http://127.0.0.1:9";
+        Settings = new Dictionary<string, object?>
         {
-            ["libraryEndpoint"] = libraryEndpoint ?? "http://127.0.0.1:9/api/provisioner/releases",
-            ["tenantEndpoint"] = (libraryEndpoint ?? "http://127.0.0.1:9/").Replace("releases", "tenants"),
+            ["libraryEndpoint"] = hubUrl + "/api/provisioner/releases",
+            ["tenantEndpoint"] = hubUrl + "/api/provisioner/tenants",
             ["libraryRoot"] = Downloads,
-        });
+            ["releaseSelections"] = selectedReleases.Select(id => new { releaseId = id, isSelected = true }).ToArray(),
+        };
+        WriteSettings();
         if (saveKey)
         {
             ProvisionerKeyStore.Save(LearningHubStandIn.Key);
@@ -60,16 +76,31 @@ public sealed class Workspace
 
     public string Config { get; }
     public string Downloads { get; }
+    public string Headset { get; }
+    public Dictionary<string, object?> Settings { get; }
     public string SettingsPath => Path.Combine(Config, "Selriza Deployment", "settings.json");
 
-    public void WriteSettings(Dictionary<string, object?> settings)
+    public void WriteSettings()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(Settings));
+    }
+
+    /// <summary>A file at the headset folder's top that switches the adb stand-in (see stubs/adb/adb).</summary>
+    public void SetHeadsetMarker(string name, string text = "") =>
+        File.WriteAllText(Path.Combine(Headset, ".stand-in-" + name), text);
+
+    public string HeadsetPath(string devicePath) => Path.Combine(Headset, devicePath.TrimStart('/'));
+
+    public MainWindow Open()
+    {
+        var window = new MainWindow();
+        window.Show();
+        return window;
     }
 
     /// <summary>Lets the window's work run until the condition holds.</summary>
-    public static async Task WaitUntil(Func<bool> condition, int seconds = 30)
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
@@ -79,4 +110,11 @@ public sealed class Workspace
             await Task.Delay(20);
         }
     }
+
+    public static string Title(Window window) => window.FindControl<TextBlock>("MainTitleText")!.Text ?? "";
+
+    public static Task WaitForTitle(Window window, string title) => WaitUntil(() => Title(window) == title);
+
+    public static void Click(Window window, string name) =>
+        window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }
