@@ -100,12 +100,12 @@ public sealed class Workspace
     }
 
     /// <summary>Lets the window's work run until the condition holds.</summary>
-    public static async Task WaitUntil(Func<bool> condition, int seconds = 60)
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 60, Func<string>? what = null)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in time.");
+            Assert.True(DateTime.UtcNow < deadline, "The window did not get there in time. " + what?.Invoke());
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
@@ -113,7 +113,7 @@ public sealed class Workspace
 
     public static string Title(Window window) => window.FindControl<TextBlock>("MainTitleText")!.Text ?? "";
 
-    public static Task WaitForTitle(Window window, string title) => WaitUntil(() => Title(window) == title);
+    public static Task WaitForTitle(Window window, string title) => WaitUntil(() => Title(window) == title, what: () => $"It shows \"{Title(window)}\".");
 
     public static void Click(Window window, string name) =>
         window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
