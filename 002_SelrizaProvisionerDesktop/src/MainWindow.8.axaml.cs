@@ -127,7 +127,7 @@ public partial class MainWindow : Window
     }
 
     private static string GetPlatformToolsInstallRoot() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Selriza Deployment",
         "platform-tools");
 

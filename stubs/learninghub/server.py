@@ -4,10 +4,11 @@
 It builds its release catalogue at start from the sample apps under content/ (one folder per app
 with an app.json; sizes and SHA-256 computed from the files), serves the catalogue and the tenants
 (from tenants.json) to the one access key it was started with (401 to any other; a key started
-as one tenant's gets only that tenant), and serves the release files, the
-Platform Tools repository and the app update feed from disk with HTTP Range support.
+as one tenant's gets only that tenant), and serves the release files, a
+Platform Tools repository (made at start, its adb being the adb stand-in at a newer version) and
+the app update feed from disk with HTTP Range support.
 """
-import argparse, hashlib, json, os, re, secrets, sys, urllib.parse
+import argparse, hashlib, json, os, re, secrets, sys, tempfile, urllib.parse, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -74,6 +75,40 @@ def build_catalogue(content_root, base_url):
             "files": files,
         })
     return {"schemaVersion": 1, "releases": releases}
+
+
+def build_platform_tools(folder, version, adb_stand_in, bad_checksum):
+    """A Platform Tools repository listing with one stable package, whose zip holds a
+    platform-tools/adb that is the adb stand-in reporting this newer version."""
+    os.makedirs(folder, exist_ok=True)
+    archive = os.path.join(folder, f"platform-tools_r{version}-linux.zip")
+    with zipfile.ZipFile(archive, "w") as zipped:
+        entry = zipfile.ZipInfo("platform-tools/adb")
+        entry.external_attr = 0o755 << 16
+        zipped.writestr(entry, f'#!/bin/sh\nSELRIZA_ADB_VERSION={version} exec "{adb_stand_in}" "$@"\n')
+    with open(archive, "rb") as handle:
+        checksum = hashlib.sha1(handle.read()).hexdigest()
+    if bad_checksum:
+        checksum = "0" * len(checksum)
+    major, minor, micro = version.split(".")
+    listing = f"""<?xml version="1.0" encoding="UTF-8"?>
+<sdk:sdk-repository xmlns:sdk="http://schemas.android.com/sdk/android/repo/repository2/01">
+  <channel id="channel-0">stable</channel>
+  <channel id="channel-3">canary</channel>
+  <remotePackage path="platform-tools">
+    <revision><major>{major}</major><minor>{minor}</minor><micro>{micro}</micro></revision>
+    <channelRef ref="channel-0"/>
+    <archives>
+      <archive>
+        <complete><size>{os.path.getsize(archive)}</size><checksum type="sha1">{checksum}</checksum><url>{os.path.basename(archive)}</url></complete>
+        <host-os>linux</host-os>
+      </archive>
+    </archives>
+  </remotePackage>
+</sdk:sdk-repository>
+"""
+    with open(os.path.join(folder, "repository2-1.xml"), "w") as handle:
+        handle.write(listing)
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -156,6 +191,8 @@ def main():
     parser.add_argument("--key", default=None, help="the one access key accepted (a new one by default)")
     parser.add_argument("--tenant", default=None, help="the access key belongs to this tenant (a code in tenants.json)")
     parser.add_argument("--content", default=os.path.join(HERE, "content"))
+    parser.add_argument("--platform-tools-version", default="36.0.0", help="the stable Platform Tools it lists")
+    parser.add_argument("--bad-platform-tools-checksum", action="store_true", help="list a checksum the zip does not have")
     parser.add_argument("--ready-file", help="written with the base URL and key once serving")
     args = parser.parse_args()
 
@@ -166,6 +203,10 @@ def main():
     server.static_roots = {f"/files/{name}/": os.path.join(args.content, name, "files")
                            for name in os.listdir(args.content)}
     server.catalogue = build_catalogue(args.content, base_url)
+    platform_tools = tempfile.mkdtemp(prefix="learninghub-platform-tools-")
+    build_platform_tools(platform_tools, args.platform_tools_version,
+                         os.path.join(os.path.dirname(HERE), "adb", "adb"), args.bad_platform_tools_checksum)
+    server.static_roots["/platform-tools/"] = platform_tools
     if args.ready_file:
         with open(args.ready_file + ".tmp", "w") as handle:
             json.dump({"baseUrl": base_url, "key": server.key}, handle)

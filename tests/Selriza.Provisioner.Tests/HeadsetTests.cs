@@ -13,35 +13,18 @@ using static Selriza.Provisioner.Tests.Workspace;
 namespace Selriza.Provisioner.Tests;
 
 /// <summary>The headset behind the adb stand-in: connection, check, review, analytics and update.</summary>
-public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
+public class HeadsetTests : IClassFixture<HubFixture>
 {
-    public sealed class HubFixture : IDisposable
-    {
-        public LearningHubStandIn Hub { get; } = new();
-        public void Dispose() => Hub.Dispose();
-    }
-
     private const string SurgicalRoot = "/storage/emulated/0/Android/obb/com.evladex.surgicalvr";
     private const string Selriza360Root = "/storage/emulated/0/Android/obb/com.evladex.app360.vr";
     private readonly LearningHubStandIn _hub;
 
     public HeadsetTests(HubFixture fixture) => _hub = fixture.Hub;
 
-    private static string Details(Window window) => window.FindControl<TextBox>("DetailsBox")!.Text ?? "";
-
     private static string Summary(Window window) => window.FindControl<TextBlock>("SummaryText")!.Text ?? "";
 
     private static CheckBox[] CleanupBoxes(Window window) =>
         window.FindControl<StackPanel>("CleanupListPanel")!.GetVisualDescendants().OfType<CheckBox>().ToArray();
-
-    private static async Task<MainWindow> Reach(Workspace workspace, string title)
-    {
-        var window = workspace.Open();
-        await WaitForTitle(window, "Choose what this headset needs");
-        Click(window, "PrimaryButton");
-        await WaitForTitle(window, title);
-        return window;
-    }
 
     private static async Task ReachAnalytics(MainWindow window)
     {
@@ -87,7 +70,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
 
-        var window = await Reach(workspace, "Review this headset");
+        var window = await workspace.Reach("Review this headset");
 
         Assert.Contains("Install: 17 MB to copy", Summary(window));
         foreach (var line in new[] { "Headset model: Quest 3", "Android SDK: 32", "Write test passed: yes", "Headset battery: 80% (charging)", "Installed APK: NotInstalled", "Headset available storage:" })
@@ -103,7 +86,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
         workspace.SetHeadsetMarker("no-headset");
-        var window = await Reach(workspace, "Connect a headset");
+        var window = await workspace.Reach("Connect a headset");
         File.Delete(Path.Combine(workspace.Headset, ".stand-in-no-headset"));
 
         foreach (var (marker, message) in new[]
@@ -138,7 +121,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
         File.Delete(Path.Combine(content, "selriza360", "files", "Content", "Modules", "anatomy", "thumbnail.jpg"));
         using var hub = new LearningHubStandIn($"--content \"{content}\"");
 
-        var window = await Reach(new Workspace(hub, selectedReleases: Selriza360), "Some local files need updating");
+        var window = await new Workspace(hub, selectedReleases: Selriza360).Reach("Some local files need updating");
 
         Assert.Contains("Anatomy Tour is missing Content/Modules/anatomy/thumbnail.jpg.", Details(window));
         window.Close();
@@ -158,7 +141,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
         Directory.CreateDirectory(Path.GetDirectoryName(hip)!);
         File.WriteAllText(hip, "left from an earlier update");
 
-        var window = await Reach(workspace, "Review this headset");
+        var window = await workspace.Reach("Review this headset");
         var boxes = CleanupBoxes(window);
 
         Assert.Equal(
@@ -177,7 +160,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
         var document = workspace.HeadsetPath(SharedAnalyticsState.DocumentsPath);
         Directory.CreateDirectory(Path.GetDirectoryName(document)!);
         File.WriteAllText(document, """{"tenantCode":"st-claras","headsetId":"HS-9","eventId":"EV-1","statements":[1,2]}""");
-        var window = await Reach(workspace, "Review this headset");
+        var window = await workspace.Reach("Review this headset");
         await ReachAnalytics(window);
         var primary = window.FindControl<Button>("PrimaryButton")!;
         var headsetId = window.FindControl<TextBox>("HeadsetIdTextBox")!;
@@ -210,7 +193,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     public async Task KeyOfOneTenantLocksTheTenant()
     {
         using var hub = new LearningHubStandIn("--tenant north-general");
-        var window = await Reach(new Workspace(hub, selectedReleases: SurgicalVr), "Review this headset");
+        var window = await new Workspace(hub, selectedReleases: SurgicalVr).Reach("Review this headset");
         await ReachAnalytics(window);
         var tenants = window.FindControl<ComboBox>("TenantComboBox")!;
 
@@ -229,7 +212,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     public async Task UpdateAsksFirstThenInstallsTwoAppsWithTheirContentMarkersAndAnalytics()
     {
         var workspace = new Workspace(_hub, selectedReleases: [SurgicalVr, Selriza360]);
-        var window = await Reach(workspace, "Review this headset");
+        var window = await workspace.Reach("Review this headset");
         await ReachAnalytics(window);
         window.FindControl<ComboBox>("TenantComboBox")!.SelectedIndex = 0;
         window.FindControl<TextBox>("HeadsetIdTextBox")!.Text = "HS-1";
@@ -271,7 +254,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
         workspace.SetHeadsetMarker("free-kb", "1048576");
-        var window = await Reach(workspace, "Review this headset");
+        var window = await workspace.Reach("Review this headset");
         await ReachAnalytics(window);
         window.FindControl<TextBox>("HeadsetIdTextBox")!.Text = "HS-2";
         window.FindControl<ComboBox>("TenantComboBox")!.SelectedIndex = 0;
@@ -290,7 +273,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
         workspace.SetHeadsetMarker("no-headset");
-        var window = await Reach(workspace, "Connect a headset");
+        var window = await workspace.Reach("Connect a headset");
         var release = Path.Combine(workspace.Downloads, "surgicalvr", SurgicalVr);
         foreach (var file in Directory.EnumerateFiles(Path.Combine(release, "com.evladex.surgicalvr"), "*", SearchOption.AllDirectories))
         {
@@ -322,7 +305,7 @@ public class HeadsetTests : IClassFixture<HeadsetTests.HubFixture>
     public async Task BackAndStartOverReturnToTheStepsTheyName()
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
-        var window = await Reach(workspace, "Review this headset");
+        var window = await workspace.Reach("Review this headset");
         await ReachAnalytics(window);
 
         Click(window, "BackStepButton");

@@ -7,14 +7,8 @@ using Selriza.Provisioner.Desktop;
 
 namespace Selriza.Provisioner.Tests;
 
-public class LibraryTests : IClassFixture<LibraryTests.HubFixture>
+public class LibraryTests : IClassFixture<HubFixture>
 {
-    public sealed class HubFixture : IDisposable
-    {
-        public LearningHubStandIn Hub { get; } = new();
-        public void Dispose() => Hub.Dispose();
-    }
-
     private readonly LearningHubStandIn _hub;
 
     public LibraryTests(HubFixture fixture) => _hub = fixture.Hub;

@@ -42,6 +42,13 @@ public sealed class LearningHubStandIn : IDisposable
     }
 }
 
+/// <summary>One Learning Hub stand-in shared by the tests of a class.</summary>
+public sealed class HubFixture : IDisposable
+{
+    public LearningHubStandIn Hub { get; } = new();
+    public void Dispose() => Hub.Dispose();
+}
+
 /// <summary>
 /// A config folder, download folder and headset folder of their own for one window, with the
 /// settings file the app reads and the adb stand-in from stubs/ in front of the headset.
@@ -60,6 +67,8 @@ public sealed class Workspace
         Environment.SetEnvironmentVariable("SELRIZA_ADB", Path.Combine(LearningHubStandIn.RepositoryRoot, "stubs", "adb", "adb"));
         Environment.SetEnvironmentVariable("SELRIZA_HEADSET", Headset);
         var hubUrl = hub?.BaseUrl ?? "http://127.0.0.1:9";
+        Environment.SetEnvironmentVariable("SELRIZA_PLATFORM_TOOLS_REPOSITORY", hubUrl + "/platform-tools/");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("selriza-data-").FullName);
         Settings = new Dictionary<string, object?>
         {
             ["libraryEndpoint"] = hubUrl + "/api/provisioner/releases",
@@ -114,6 +123,18 @@ public sealed class Workspace
     public static string Title(Window window) => window.FindControl<TextBlock>("MainTitleText")!.Text ?? "";
 
     public static Task WaitForTitle(Window window, string title) => WaitUntil(() => Title(window) == title, what: () => $"It shows \"{Title(window)}\".");
+
+    public static string Details(Window window) => window.FindControl<TextBox>("DetailsBox")!.Text ?? "";
+
+    /// <summary>Opens the window, waits for the library and presses Continue.</summary>
+    public async Task<MainWindow> Reach(string title)
+    {
+        var window = Open();
+        await WaitForTitle(window, "Choose what this headset needs");
+        Click(window, "PrimaryButton");
+        await WaitForTitle(window, title);
+        return window;
+    }
 
     public static void Click(Window window, string name) =>
         window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

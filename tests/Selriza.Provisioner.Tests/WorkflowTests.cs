@@ -11,21 +11,13 @@ using static Selriza.Provisioner.Tests.Workspace;
 namespace Selriza.Provisioner.Tests;
 
 /// <summary>The steps from the app library to an updated headset, through the stand-ins.</summary>
-public class WorkflowTests : IClassFixture<WorkflowTests.HubFixture>
+public class WorkflowTests : IClassFixture<HubFixture>
 {
-    public sealed class HubFixture : IDisposable
-    {
-        public LearningHubStandIn Hub { get; } = new();
-        public void Dispose() => Hub.Dispose();
-    }
-
     private const string KneeVideo = "surgicalvr/surgicalvr-1.8.2/com.evladex.surgicalvr/SurgeryVR/Knee/knee-theatre.mp4";
     private const string SurgicalRoot = "/storage/emulated/0/Android/obb/com.evladex.surgicalvr";
     private readonly LearningHubStandIn _hub;
 
     public WorkflowTests(HubFixture fixture) => _hub = fixture.Hub;
-
-    private static string Details(Window window) => window.FindControl<TextBox>("DetailsBox")!.Text ?? "";
 
     private static CheckBox[] CheckBoxes(Window window, string panel) =>
         window.FindControl<Panel>(panel)!.GetVisualDescendants().OfType<CheckBox>().ToArray();
@@ -34,16 +26,6 @@ public class WorkflowTests : IClassFixture<WorkflowTests.HubFixture>
     {
         box.IsChecked = value;
         box.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    }
-
-    /// <summary>Opens the window, waits for the library and presses Continue.</summary>
-    private static async Task<MainWindow> ContinueFromLibrary(Workspace workspace, string expectedTitle)
-    {
-        var window = workspace.Open();
-        await WaitForTitle(window, "Choose what this headset needs");
-        Click(window, "PrimaryButton");
-        await WaitForTitle(window, expectedTitle);
-        return window;
     }
 
     [AvaloniaFact]
@@ -95,7 +77,7 @@ public class WorkflowTests : IClassFixture<WorkflowTests.HubFixture>
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
         workspace.SetHeadsetMarker("no-headset");
 
-        var window = await ContinueFromLibrary(workspace, "Connect a headset");
+        var window = await workspace.Reach("Connect a headset");
 
         var video = new FileInfo(Path.Combine(workspace.Downloads, KneeVideo));
         Assert.Equal(17 * 1024 * 1024, video.Length);
@@ -110,7 +92,7 @@ public class WorkflowTests : IClassFixture<WorkflowTests.HubFixture>
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
         workspace.SetHeadsetMarker("no-headset");
-        var window = await ContinueFromLibrary(workspace, "Connect a headset");
+        var window = await workspace.Reach("Connect a headset");
         var video = Path.Combine(workspace.Downloads, KneeVideo);
         var bytes = File.ReadAllBytes(video);
         bytes[^1] ^= 0xFF;
@@ -135,14 +117,14 @@ public class WorkflowTests : IClassFixture<WorkflowTests.HubFixture>
     {
         var workspace = new Workspace(_hub, selectedReleases: SurgicalVr);
         workspace.SetHeadsetMarker("no-headset");
-        (await ContinueFromLibrary(workspace, "Connect a headset")).Close();
+        (await workspace.Reach("Connect a headset")).Close();
         workspace.Settings["libraryEndpoint"] = "http://127.0.0.1:9/api/provisioner/releases";
         workspace.WriteSettings();
         var video = Path.Combine(workspace.Downloads, KneeVideo);
         var bytes = File.ReadAllBytes(video);
         File.Delete(video);
 
-        var window = await ContinueFromLibrary(workspace, "Some local files need updating");
+        var window = await workspace.Reach("Some local files need updating");
         var primary = window.FindControl<Button>("PrimaryButton")!;
         var continueSaved = window.FindControl<Button>("ContinueUnverifiedButton")!;
         Assert.Equal(("Files Unavailable Offline", false), (primary.Content, primary.IsEnabled));
