@@ -193,6 +193,7 @@ def main():
     parser.add_argument("--content", default=os.path.join(HERE, "content"))
     parser.add_argument("--platform-tools-version", default="36.0.0", help="the stable Platform Tools it lists")
     parser.add_argument("--bad-platform-tools-checksum", action="store_true", help="list a checksum the zip does not have")
+    parser.add_argument("--update-feed", help="a folder of Velopack release assets, served under /updates/")
     parser.add_argument("--ready-file", help="written with the base URL and key once serving")
     args = parser.parse_args()
 
@@ -207,6 +208,8 @@ def main():
     build_platform_tools(platform_tools, args.platform_tools_version,
                          os.path.join(os.path.dirname(HERE), "adb", "adb"), args.bad_platform_tools_checksum)
     server.static_roots["/platform-tools/"] = platform_tools
+    if args.update_feed:
+        server.static_roots["/updates/"] = args.update_feed
     if args.ready_file:
         with open(args.ready_file + ".tmp", "w") as handle:
             json.dump({"baseUrl": base_url, "key": server.key}, handle)

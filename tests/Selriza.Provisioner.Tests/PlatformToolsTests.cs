@@ -4,7 +4,7 @@ using static Selriza.Provisioner.Tests.Workspace;
 
 namespace Selriza.Provisioner.Tests;
 
-/// <summary>The ADB environment in Details and the Platform Tools update from the repository stand-in.</summary>
+/// <summary>The ADB environment and Platform Tools update from the repository stand-in, and the app update.</summary>
 public class PlatformToolsTests : IClassFixture<HubFixture>
 {
     private readonly LearningHubStandIn _hub;
@@ -65,5 +65,18 @@ public class PlatformToolsTests : IClassFixture<HubFixture>
         var later = workspace.Open();
         await WaitUntil(() => Details(later).Contains("Using cached stable Platform Tools information because the online check failed"));
         later.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CopyRunFromTheBuildFolderOffersNoAppUpdateAndNoError()
+    {
+        var workspace = new Workspace(_hub);
+        Environment.SetEnvironmentVariable("SELRIZA_UPDATE_FEED", _hub.BaseUrl + "/updates/");
+        var window = workspace.Open();
+        await WaitForTitle(window, "Choose what this headset needs");
+
+        Assert.False(window.FindControl<Button>("UpdateAppButton")!.IsVisible);
+        Assert.DoesNotContain("App update", Details(window));
+        window.Close();
     }
 }
