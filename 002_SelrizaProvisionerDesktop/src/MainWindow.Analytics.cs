@@ -26,7 +26,7 @@ public partial class MainWindow
             TenantComboBox.IsEnabled = _analyticsTenantChoiceAllowed;
             TenantLockedNote.IsVisible = !_analyticsTenantChoiceAllowed;
 
-            _analyticsState = (await new AdbHeadsetTransport(CreateAdbRunner(), _selectedSerial!).ReadAnalyticsStateAsync())!;
+            _analyticsState = await new AdbHeadsetTransport(CreateAdbRunner(), _selectedSerial!).ReadAnalyticsStateAsync();
             _analyticsSetupFound = _analyticsState is not null;
             _loadedAnalyticsSetup = _analyticsState?.Setup;
             var tenantCode = tenants.KeyTenantCode ?? _loadedAnalyticsSetup?.TenantCode;

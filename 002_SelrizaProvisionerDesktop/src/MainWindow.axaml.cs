@@ -80,7 +80,7 @@ public partial class MainWindow : Window
     private bool _appInstallCompleted;
     private string? _sharedStorageAccessStatus;
     private bool _analyticsTenantChoiceAllowed;
-    private SharedAnalyticsState _analyticsState;
+    private SharedAnalyticsState? _analyticsState;
     private SharedAnalyticsSetup? _loadedAnalyticsSetup;
     private bool _analyticsSetupFound;
     private bool _analyticsSetupAttempted;
