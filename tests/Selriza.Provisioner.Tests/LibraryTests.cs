@@ -52,6 +52,13 @@ public class LibraryTests : IClassFixture<HubFixture>
         await Workspace.WaitUntil(() => CardTexts(window).Contains("Selriza 360"));
         Assert.False(overlay.IsVisible);
         Assert.Equal(LearningHubStandIn.Key, ProvisionerKeyStore.Read());
+
+        window.FindControl<Button>("ChangeAccessKeyButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(overlay.IsVisible);
+        input.Text = "replacement";
+        save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("replacement", ProvisionerKeyStore.Read());
+        window.Close();
     }
 
     [AvaloniaFact]
