@@ -19,15 +19,7 @@ public partial class MainWindow
     {
         await RunAsync(WorkflowState.Checking, async () =>
         {
-            ResetHeadsetCheckProgress();
-            ResetAnalyticsSetupReview();
-            _deploymentTargets.Clear();
-            _manifest = null;
-            _installPlan = null;
-            _preflight = null;
-            _installApk = false;
-            _sharedStorageAccessStatus = null;
-
+            ForgetHeadsetCheck();
             var manifests = new List<(LearningHubRelease Release, ReleaseManifest Manifest)>();
             var localResults = new List<FileVerificationResult>();
             foreach (var release in GetSelectedReleases())
@@ -105,6 +97,19 @@ public partial class MainWindow
                 ? WorkflowState.ReadyToMark
                 : WorkflowState.ReviewHeadset);
         });
+    }
+
+    /// <summary>Clears what the last headset check found, before a new check or Start Over.</summary>
+    private void ForgetHeadsetCheck()
+    {
+        ResetHeadsetCheckProgress();
+        ResetAnalyticsSetupReview();
+        _deploymentTargets.Clear();
+        _manifest = null;
+        _installPlan = null;
+        _preflight = null;
+        _installApk = false;
+        _sharedStorageAccessStatus = null;
     }
 
     /// <summary>The first folder of a headset path inside the content root, or "" for a file at its top.</summary>

@@ -58,20 +58,13 @@ public partial class MainWindow
     /// <summary>Forgets the checks of this headset and keeps the app and module selections.</summary>
     private void StartOverClicked(object? sender, RoutedEventArgs e)
     {
-        ResetHeadsetCheckProgress();
-        ResetAnalyticsSetupReview();
-        _deploymentTargets.Clear();
-        _manifest = null;
-        _installPlan = null;
-        _preflight = null;
+        ForgetHeadsetCheck();
         _localSummary = null;
         _selectedSerial = null;
-        _installApk = false;
         _cacheChecks = [];
         _allowUnverifiedCache = false;
         _installProgress = null;
         _lastError = null;
-        _sharedStorageAccessStatus = null;
         SetState(string.IsNullOrWhiteSpace(_settings.LibraryRoot) ? WorkflowState.ChooseFolder : WorkflowState.Browse);
     }
 
