@@ -8,7 +8,7 @@ as one tenant's gets only that tenant), and serves the release files, a
 Platform Tools repository (made at start, its adb being the adb stand-in at a newer version) and
 the app update feed from disk with HTTP Range support.
 """
-import argparse, hashlib, json, os, re, secrets, sys, tempfile, urllib.parse, zipfile
+import argparse, hashlib, json, os, re, secrets, shutil, signal, sys, tempfile, urllib.parse, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -85,7 +85,7 @@ def build_platform_tools(folder, version, adb_stand_in, bad_checksum):
     with zipfile.ZipFile(archive, "w") as zipped:
         entry = zipfile.ZipInfo("platform-tools/adb")
         entry.external_attr = 0o755 << 16
-        zipped.writestr(entry, f'#!/bin/sh\nSELRIZA_ADB_VERSION={version} exec "{adb_stand_in}" "$@"\n')
+        zipped.writestr(entry, f'#!/bin/sh\nSELRIZA_ADB_VERSION={version} SELRIZA_ADB_EXECUTABLE="$(readlink -f "$0")" exec "{adb_stand_in}" "$@"\n')
     with open(archive, "rb") as handle:
         checksum = hashlib.sha1(handle.read()).hexdigest()
     if bad_checksum:
@@ -215,7 +215,12 @@ def main():
             json.dump({"baseUrl": base_url, "key": server.key}, handle)
         os.replace(args.ready_file + ".tmp", args.ready_file)
     print(f"Learning Hub stand-in on {base_url}, access key {server.key}", flush=True)
-    server.serve_forever()
+    # Stopped by a signal, it removes the Platform Tools repository it made.
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    try:
+        server.serve_forever()
+    finally:
+        shutil.rmtree(platform_tools, ignore_errors=True)
 
 
 if __name__ == "__main__":

@@ -24,7 +24,8 @@ public class PlatformToolsTests : IClassFixture<HubFixture>
         Click(window, "AdbUpdateButton");
         await WaitUntil(() => Banner(window) == "ADB 36.0.0 installed and ready.", what: () => Banner(window));
 
-        Assert.Matches(@"ADB client: 36\.0\.0 \(.*/Selriza Deployment/platform-tools/36\.0\.0/platform-tools/adb\)", Details(window));
+        Assert.Matches(@"ADB client: 36\.0\.0 \((.*/Selriza Deployment/platform-tools/36\.0\.0/platform-tools/adb)\)(.|\n)*ADB server: 36\.0\.0 \(\1\)", Details(window));
+        Assert.DoesNotContain("ADB sharing", Details(window));
         Assert.Contains("\"managedAdbPath\": \"", File.ReadAllText(workspace.SettingsPath));
         Assert.Contains("36.0.0/platform-tools/adb", Environment.GetEnvironmentVariable("SELRIZA_ADB"));
         var pill = window.FindControl<TextBlock>("HeadsetConnectionText")!;

@@ -37,7 +37,8 @@ public sealed class LearningHubStandIn : IDisposable
 
     public void Dispose()
     {
-        _process.Kill(entireProcessTree: true);
+        // Stopped by SIGTERM, the stand-in removes the Platform Tools repository it made.
+        Process.Start("kill", _process.Id.ToString())!.WaitForExit();
         _process.WaitForExit();
     }
 }
