@@ -244,6 +244,8 @@ public class HeadsetTests : IClassFixture<HubFixture>
             Assert.True(File.Exists(workspace.HeadsetPath(path)), path);
         }
 
+        var marker = JsonNode.Parse(File.ReadAllText(workspace.HeadsetPath(SurgicalRoot + "/.selriza-release.json")))!;
+        Assert.Matches(@"^\d+(\.\d+)+$", (string?)marker["provisionerVersion"]);
         Assert.Equal(17 * 1024 * 1024, new FileInfo(workspace.HeadsetPath(SurgicalRoot + "/SurgeryVR/Knee/knee-theatre.mp4")).Length);
         Assert.Equal("HS-1", (string?)JsonNode.Parse(File.ReadAllText(workspace.HeadsetPath(SharedAnalyticsState.DocumentsPath)))!["headsetId"]);
         window.Close();

@@ -15,7 +15,7 @@ public sealed class LocalCatalogReader
 {
     public ProvisionerAppCatalog Read(AppDefinition app)
     {
-        // A missing root gives an empty catalog with RootExists false rather than an exception.
+        // A missing root gives an empty catalog with SourceExists false rather than an exception.
         if (!Directory.Exists(app.SourceRoot))
         {
             return new ProvisionerAppCatalog(
