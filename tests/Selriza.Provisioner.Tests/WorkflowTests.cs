@@ -49,6 +49,8 @@ public class WorkflowTests : IClassFixture<HubFixture>
         var workspace = new Workspace(_hub);
         var window = workspace.Open();
         await WaitForTitle(window, "Choose what this headset needs");
+        // The catalogue's scroller attaches its cards in a layout pass: run one before the click.
+        window.UpdateLayout();
         var card = window.FindControl<StackPanel>("ReleaseListPanel")!.GetVisualDescendants()
             .OfType<Border>().First(border => Equals(border.Tag, SurgicalVr));
         var point = card.TranslatePoint(new Point(10, 10), window)!.Value;
