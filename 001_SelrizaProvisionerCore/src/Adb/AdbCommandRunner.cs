@@ -167,6 +167,11 @@ public sealed class AdbCommandRunner
             TryKill(process);
             throw new TimeoutException($"ADB command timed out after {timeout}: {arguments}");
         }
+        catch (OperationCanceledException)
+        {
+            TryKill(process);
+            throw;
+        }
 
         return new AdbCommandResult(process.ExitCode, stdout.ToString(), stderr.ToString());
     }

@@ -150,10 +150,13 @@ public sealed class AdbDeploymentSession : IDisposable
                         MaximumAttempts: maximumAttempts));
                     return;
                 }
-                catch (Exception error) when (attempt < maximumAttempts)
+                catch (Exception error) when (!cancellationToken.IsCancellationRequested)
                 {
                     lastError = error;
-                    await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+                    if (attempt < maximumAttempts)
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+                    }
                 }
             }
 
