@@ -16,11 +16,11 @@ using Selriza.Provisioner.Core.Adb;
 using Selriza.Provisioner.Core.Installation;
 using Selriza.Provisioner.Core.Library;
 using Selriza.Provisioner.Core.Manifest;
-using WindowControl = Avalonia.Controls.Window;
+using Avalonia.Controls;
 
 namespace Selriza.Provisioner.Desktop;
 
-public partial class MainWindow : WindowControl
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Optional members default to no release, no app to remove and package not installed, so a
