@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         details.AppendLine("Android tools:");
         details.AppendLine(_adbSession?.IsActive == true
             ? $"ADB connection: protected Selriza server on localhost:{_adbSession.ServerPort} (exclusive headset access during this deployment)"
-            : $"ADB connection: shared discovery server on localhost:{5037}");
+            : $"ADB connection: shared discovery server on localhost:{AdbDeploymentSession.SharedServerPort}");
         if (_adbEnvironment is null)
             details.AppendLine($"ADB: {(_adbEnvironmentError is null ? "checking" : "unavailable - " + _adbEnvironmentError)}");
         else

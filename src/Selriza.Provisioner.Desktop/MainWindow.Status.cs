@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         {
             s_headsetConnectionSoundBytes ??= CreateHeadsetConnectionSound();
             Task.Run(() =>
-                PlaySound(s_headsetConnectionSoundBytes, nint.Zero, 0x00000004 | 0x00000002));
+                PlaySound(s_headsetConnectionSoundBytes, nint.Zero, SoundMemory | SoundNoDefault));
         }
         catch
         {
@@ -277,13 +277,13 @@ public partial class MainWindow : Window
         for (var frame = 0; frame < frames; frame++)
         {
             var time = frame / (double)sampleRate;
-            var progress = time / 0.34;
+            var progress = time / durationSeconds;
 
             var glide = SmoothStep(0.18, 0.82, progress);
             var firstPitch = 622.25 + 208.36 * glide;
 
             var fadeIn = SmoothStep(0, 0.045, time);
-            var fadeOut = 1 - SmoothStep(durationSeconds - 0.12, 0.34, time);
+            var fadeOut = 1 - SmoothStep(durationSeconds - 0.12, durationSeconds, time);
             var envelope = fadeIn * fadeOut;
 
             firstPhase += 2 * Math.PI * firstPitch / sampleRate;
