@@ -264,11 +264,10 @@ public partial class MainWindow : Window
 
         foreach (var item in moduleSteps)
         {
-            var steppedActions = item.Actions;
-            var state = GetModuleStepState(steppedActions);
-            var detail = steppedActions.Length == 0
+            var state = GetModuleStepState(item.Actions);
+            var detail = item.Actions.Length == 0
                 ? "Already on headset"
-                : $"{steppedActions.Length:N0} files - {FormatBytes(steppedActions.Sum(action => action.SizeBytes))}";
+                : $"{item.Actions.Length:N0} files - {FormatBytes(item.Actions.Sum(action => action.SizeBytes))}";
             steps.Add(new InstallStep(item.Module.DisplayName, detail, state));
         }
 

@@ -22,10 +22,8 @@ internal class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        AppBuilder builder = AppBuilder.Configure<App>()
-                                       .UsePlatformDetect()
-                                       .LogToTrace();
-
-        return builder;
+        return AppBuilder.Configure<App>()
+                         .UsePlatformDetect()
+                         .LogToTrace();
     }
 }
