@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             var workByteOffset = completedBytes;
             var workItemOffset = completedItems;
             var target = work.Target;
-            var protocol = new AdbHeadsetTransport(adb, _selectedSerial!) { InstallApk = target.InstallApk };
+            var transport = new AdbHeadsetTransport(adb, _selectedSerial!) { InstallApk = target.InstallApk };
             _activeInstallReleaseId = target.Release.Id;
             _installProgress = new InstallProgress(
                 "Updating app",
@@ -59,13 +59,13 @@ public partial class MainWindow : Window
                 UpdateInstallProgressView();
                 RenderInstallMap();
             }));
-            await protocol.InstallAsync(target.Manifest, target.App.SourceRoot, work.Plan, progress);
-            output.Add(await CheckSharedStorageAccessAsync(protocol, target.Manifest.PackageId) ?? "");
+            await transport.InstallAsync(target.Manifest, target.App.SourceRoot, work.Plan, progress);
+            output.Add(await CheckSharedStorageAccessAsync(transport, target.Manifest.PackageId) ?? "");
             completedBytes += work.TotalBytes;
             completedItems += work.TotalItems;
         }
-        var protectedProtocol = new AdbHeadsetTransport(adb, _selectedSerial!);
-        await RemoveSelectedAppsAsync(protectedProtocol, new Progress<InstallProgress>(item => Dispatcher.UIThread.Post(() =>
+        var headsetTransport = new AdbHeadsetTransport(adb, _selectedSerial!);
+        await RemoveSelectedAppsAsync(headsetTransport, new Progress<InstallProgress>(item => Dispatcher.UIThread.Post(() =>
         {
             _installProgress = item with { CompletedItems = batchTotalItems, TotalItems = batchTotalItems, CompletedBytes = transferBytes, TotalBytes = transferBytes };
             _installProgressUpdatedAt = DateTimeOffset.Now;
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
         })));
         if (_analyticsState is not null)
         {
-            await protectedProtocol.WriteAnalyticsStateAsync(_analyticsState);
+            await headsetTransport.WriteAnalyticsStateAsync(_analyticsState);
         }
 
         SaveSettings();

@@ -197,10 +197,10 @@ public partial class MainWindow : Window
             {
                 if (target.InstallApk)
                 {
-                    var verifierInstall = target.Preflight.InstalledApk?.Status == InstalledApkVerificationStatus.NotInstalled;
+                    var notInstalled = target.Preflight.InstalledApk?.Status == InstalledApkVerificationStatus.NotInstalled;
                     batchSteps.Add(new InstallStep(
                         target.App.DisplayName,
-                        verifierInstall ? "Install app" : "Replace installed app",
+                        notInstalled ? "Install app" : "Replace installed app",
                         GetBatchAppStepState(target)));
                 }
 
@@ -238,10 +238,10 @@ public partial class MainWindow : Window
         var steps = new List<InstallStep>();
         if (_installApk)
         {
-            var verifierInstall = _preflight?.InstalledApk?.Status == InstalledApkVerificationStatus.NotInstalled;
+            var notInstalled = _preflight?.InstalledApk?.Status == InstalledApkVerificationStatus.NotInstalled;
             steps.Add(new InstallStep(
                 _catalog.DisplayName,
-                verifierInstall ? "Install app" : "Replace installed app",
+                notInstalled ? "Install app" : "Replace installed app",
                 GetAppStepState()));
         }
 

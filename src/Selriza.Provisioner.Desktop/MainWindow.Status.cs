@@ -273,23 +273,23 @@ public partial class MainWindow : Window
         writer.Write(Encoding.ASCII.GetBytes("data"));
         writer.Write(dataSize);
 
-        double firstPhase = 0;
+        double phase = 0;
         for (var frame = 0; frame < frames; frame++)
         {
             var time = frame / (double)sampleRate;
             var progress = time / durationSeconds;
 
             var glide = SmoothStep(0.18, 0.82, progress);
-            var firstPitch = 622.25 + 208.36 * glide;
+            var pitch = 622.25 + 208.36 * glide;
 
             var fadeIn = SmoothStep(0, 0.045, time);
             var fadeOut = 1 - SmoothStep(durationSeconds - 0.12, durationSeconds, time);
             var envelope = fadeIn * fadeOut;
 
-            firstPhase += 2 * Math.PI * firstPitch / sampleRate;
-            var sweetener = Math.Sin(firstPhase) * envelope * 0.075;
+            phase += 2 * Math.PI * pitch / sampleRate;
+            var sample = Math.Sin(phase) * envelope * 0.075;
 
-            writer.Write((short)Math.Clamp(sweetener * short.MaxValue, short.MinValue, short.MaxValue));
+            writer.Write((short)Math.Clamp(sample * short.MaxValue, short.MinValue, short.MaxValue));
         }
 
         return stream.ToArray();
