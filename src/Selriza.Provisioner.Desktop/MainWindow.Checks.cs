@@ -13,8 +13,6 @@ namespace Selriza.Provisioner.Desktop;
 
 public partial class MainWindow
 {
-    private Task RunBatchAutomaticChecksAsync() => RunAutomaticChecksAsync();
-
     private async Task RunAutomaticChecksAsync()
     {
         await RunAsync(WorkflowState.Checking, async () =>

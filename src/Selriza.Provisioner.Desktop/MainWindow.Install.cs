@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             if (_cacheChecks.All(item => item.Status == CacheFileStatus.Verified))
             {
                 _allowUnverifiedCache = false;
-                await RunBatchAutomaticChecksAsync();
+                await RunAutomaticChecksAsync();
                 return;
             }
 
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
     {
         if (_deploymentTargets.Count == 0 || _selectedSerial is null)
         {
-            await RunBatchAutomaticChecksAsync();
+            await RunAutomaticChecksAsync();
             return;
         }
 

@@ -30,7 +30,7 @@ public partial class MainWindow
                 await DownloadSelectedReleasesAsync();
                 break;
             case WorkflowState.LocalIssue or WorkflowState.ConnectHeadset or WorkflowState.HeadsetIssue:
-                await RunBatchAutomaticChecksAsync();
+                await RunAutomaticChecksAsync();
                 break;
             case WorkflowState.ReviewHeadset:
                 SetState(WorkflowState.AnalyticsSetup);
@@ -102,7 +102,7 @@ public partial class MainWindow
         }
 
         _allowUnverifiedCache = true;
-        await RunBatchAutomaticChecksAsync();
+        await RunAutomaticChecksAsync();
     }
 
     private async Task DownloadSelectedReleasesAsync()
@@ -118,7 +118,7 @@ public partial class MainWindow
                 .SelectMany(item => item.Files.Select(file => new CacheFileCheck(file, CacheFileStatus.Verified)))
                 .ToArray();
             _allowUnverifiedCache = false;
-            await RunBatchAutomaticChecksAsync();
+            await RunAutomaticChecksAsync();
         });
     }
 }
